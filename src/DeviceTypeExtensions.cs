@@ -115,12 +115,12 @@ namespace NordeLix
 
             switch (feature)
             {
-                case LicenseFeature.Unknown:
-                    // LicenseFeature.Unknown is treated as granted for every known device.
+                case LicenseFeature.BasicData:
+                    // LicenseFeature.BasicData is treated as granted for every known device.
                     return true;
 
-                case LicenseFeature.ReadingSpectrumL:
-                case LicenseFeature.ReadingSpectrumLab:
+                case LicenseFeature.SpectralData:
+                case LicenseFeature.DensityData:
                     if (type == DeviceType.Spectro2 || type == DeviceType.SpectroL)
                     {
                         return true;

@@ -30,7 +30,7 @@ public class LicenseManager
     private static LicenseManager? Instance = null;
 
     private readonly bool _IsSignatureValid;
-    private readonly long _SessionId = DataUtils.CurrentTimeMillis() / 1000;
+    private readonly long _SessionId = (long)(DataUtils.CurrentTimeMillis() / 1000);
 
     private ICollection<string>? _Allocations = null;
     private ISet<DeviceType>? _AllowedDeviceTypes = null;
@@ -50,7 +50,7 @@ public class LicenseManager
         }
     }
 
-    private bool _IsExpired => (_Expiry ?? 0) < DataUtils.CurrentTimeMillis() / 1000;
+    private bool _IsExpired => (_Expiry ?? 0) < (long)(DataUtils.CurrentTimeMillis() / 1000);
 
     private void ParseOptions(string options)
     {

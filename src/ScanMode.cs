@@ -6,21 +6,29 @@ using System.Linq;
 namespace NordeLix
 {
     /// <summary>
-    /// Scan mode enumerator
+    /// Scan mode enumerator (device modes)
     /// </summary>
-    public enum ScanMode
+    public enum ScanMode : byte
     {
         /// <summary>
-        /// Invalid / unsupported scan mode
+        /// Reflective A (chart mode)
         /// </summary>
-        NA,
+        M0 = 0x00,
 
         /// <summary>
-        /// Reflective A
+        /// Patch mode
         /// </summary>
-        M0,
+        M1 = 0x01,
 
-        M1
+        /// <summary>
+        /// Error mode
+        /// </summary>
+        M2 = 0x02,
+
+        /// <summary>
+        /// Invalid / unsupported scan mode (inactive)
+        /// </summary>
+        NA = 0xff
     };
 
     public static class ScanModeExtensions

@@ -119,7 +119,7 @@ namespace NordeLix.Driver
         public override IEnumerable<ScanMode> SupportedModes
             => new List<ScanMode>()
             {
-                ScanMode.SpotColor,
+                ScanMode.M2,
             };
         public override IEnumerable<ReferenceWhite> SupportedReferences
             => MeasurementData.Pro.SUPPORTED_REFERENCES;
@@ -202,7 +202,7 @@ namespace NordeLix.Driver
                 commandStatus,
                 new Dictionary<ScanMode, IMeasurementData>()
                 {
-                    { ScanMode.SpotColor, measurement }
+                    { ScanMode.M2, measurement }
                 });
         }
         /// <summary>

@@ -211,7 +211,7 @@ namespace NordeLix.Driver
         public override IEnumerable<ScanMode> SupportedModes
             => new List<ScanMode>()
             {
-                ScanMode.SpotColor,
+                ScanMode.M2,
             };
         public override IEnumerable<ReferenceWhite> SupportedReferences
             => MeasurementData.QC.SUPPORTED_REFERENCES;
@@ -264,7 +264,7 @@ namespace NordeLix.Driver
                             commandStatus,
                             new Dictionary<ScanMode, IMeasurementData>()
                             {
-                                { ScanMode.SpotColor, measurement }
+                                { ScanMode.M2, measurement }
                             });
                     }
                 default:

@@ -144,7 +144,7 @@ namespace NordeLix.Driver
         }
 
         public override IEnumerable<ScanMode> SupportedModes
-        { get => new List<ScanMode>() { ScanMode.AMBIENT }; }
+        { get => new List<ScanMode>() { ScanMode.M2 }; }
 
         public override IEnumerable<ReferenceWhite> SupportedReferences
         { get => MeasurementData.Pro.SUPPORTED_REFERENCES; }
@@ -242,7 +242,7 @@ namespace NordeLix.Driver
                                                 new DeviceResult
                                                 (
                                                     status,
-                                                    new Dictionary<ScanMode, IMeasurementData>() { { ScanMode.AMBIENT, measurementData } }
+                                                    new Dictionary<ScanMode, IMeasurementData>() { { ScanMode.M2, measurementData } }
                                                 );
         }
 

@@ -269,7 +269,7 @@ namespace NordeLix.Driver
         }
 
         public override IEnumerable<ScanMode> SupportedModes
-        { get => new List<ScanMode>() { ScanMode.AMBIENT }; }
+        { get => new List<ScanMode>() { ScanMode.M2 }; }
 
         public override IEnumerable<ReferenceWhite> SupportedReferences
         { get => MeasurementData.QC.SUPPORTED_REFERENCES; }
@@ -335,7 +335,7 @@ namespace NordeLix.Driver
                     return !IDeviceTypeBConst.IsScanCompleted(apiCode) ? new DeviceResult(status) : new DeviceResult(status, new Dictionary<ScanMode, IMeasurementData>()
                     {
                         {
-                            ScanMode.AMBIENT, CalibrateData(apiCode.GetValueOrDefault(), raw, TemperatureCompensationEnabled, rawTemperatures, tCoeff, cCoeff)
+                            ScanMode.M2, CalibrateData(apiCode.GetValueOrDefault(), raw, TemperatureCompensationEnabled, rawTemperatures, tCoeff, cCoeff)
                         }
                     });
                 default:
