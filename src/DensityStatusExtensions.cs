@@ -8,12 +8,12 @@ namespace NordeLix
     public static class DensityStatusExtensions
     {
         /// <summary>
-        /// Field returns "" rather than its enum name, so looking up "" by name finds Field.
+        /// None returns "" rather than its enum name, so looking up "" by name finds None.
         /// </summary>
         public static string GetFullName(this DensityStatus status)
         {
-            // Field color is an empty string.
-            if (status == DensityStatus.Field)
+            // None is the status with an empty name.
+            if (status == DensityStatus.None)
             {
                 return "";
             }
@@ -40,7 +40,7 @@ namespace NordeLix
 
         public static DensityStatus GetDensityStatus(string name)
         {
-            // Null maps to None. An empty string matches Field.
+            // Null maps to None. An empty string matches None as well.
             if (name == null)
             {
                 return DensityStatus.None;

@@ -352,9 +352,9 @@ namespace NordeLix
                 Array.Copy(tScanBytes, 0, _RawBytes, TEMP_SCAN_OFFSET, tScanBytes.Length);
                 _RawBytes[TEMP_COMP_ENABLED_OFFSET] = tCompEnabled.AsByte();
                 _RawBytes[TILE_ENABLED_OFFSET] = tileEnabled.AsByte();
-                // MODE_OFFSET is never written here, so the rebuilt payload reads that byte back
-                // as zero; the constructor copies scanBytes without checking its length against
-                // the 124 reserved bytes.
+                _RawBytes[MODE_OFFSET] = (byte)mode;
+                // The constructor copies scanBytes without checking its length against the 124
+                // reserved bytes.
                 Array.Copy(scanBytes, 0, _RawBytes, SCAN_DATA_OFFSET, scanBytes.Length);
             }
 
