@@ -13,7 +13,7 @@ namespace NordeLix
 
         private const long AuthenticationExpiryTicks = TimeSpan.TicksPerDay * 30L;
 
-        internal static string HashMD5(string text)
+        internal static string HashMD5(this string text)
         {
             using var md5 = MD5.Create();
             return DataUtils.AsHexString(md5.ComputeHash(Encoding.ASCII.GetBytes(text)), "");

@@ -70,14 +70,14 @@ namespace NordeLix
         /// <returns>True if compatible, false otherwise.</returns>
         public static bool IsCompatible(DeviceType type)
         {
-            // This list does not include the type B devices (Pro1, Pro2, Lite), so each device
-            // type belongs to only one layer.
+            // This list does not include the type B devices (Spectro2, Mini3, SpectroL), so each
+            // device type belongs to only one layer.
             return
-                type == DeviceType.Full1 ||
-                type == DeviceType.Full2 ||
-                type == DeviceType.Mini1 ||
+                type == DeviceType.Pro2 ||
+                type == DeviceType.QC ||
+                type == DeviceType.Mini ||
                 type == DeviceType.Mini2 ||
-                type == DeviceType.Micro;
+                type == DeviceType.Pro;
         }
 
         /// <summary>

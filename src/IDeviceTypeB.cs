@@ -68,9 +68,9 @@ namespace NordeLix
         public static bool IsCompatible(DeviceType type)
         {
             return
-                type == DeviceType.Pro1 ||
-                type == DeviceType.Pro2 ||
-                type == DeviceType.Lite;
+                type == DeviceType.Spectro2 ||
+                type == DeviceType.Mini3 ||
+                type == DeviceType.SpectroL;
         }
 
         /// <summary>

@@ -110,8 +110,8 @@ namespace NordeLix
                             return TemperatureCoefficients.NONE;
                     }
 
-                case DeviceType.Full1:
-                case DeviceType.Full2:
+                case DeviceType.Pro2:
+                case DeviceType.QC:
                     // The hardware minor version selects the LED supplier. Minor 0 and 1 share one
                     // set and minor 2 uses the other.
                     switch (device.HardwareVersion.Minor)
@@ -154,7 +154,7 @@ namespace NordeLix
         /// <param name="tScan">The scan temperature.</param>
         /// <param name="tReference">The reference temperature.</param>
         /// <returns>True if too far apart, false otherwise.</returns>
-        public static bool IsTemperatureOutOfRange(int tScan, int tReference)
+        public static bool IsTemperatureOutOfRange(this int tScan, int tReference)
         {
             // The limit is inclusive. A difference of exactly 100 is still in range, and 101 is
             // out.

@@ -1,6 +1,4 @@
 using NordeLix.Driver.Pro2Extensions;
-using NordeLix.Interfaces;
-using NordeLix.Net;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -188,9 +186,9 @@ namespace NordeLix.Driver
 
             // Status starts as success and may gain the ambient-light error bit; the combined byte
             // decides the command status and whether data is returned.
-            byte status = (byte)IDeviceTypeAFlags.SCAN_SUCCESS;
+            byte status = IDeviceTypeBConst.STATUS_SCAN_COMPLETED;
             if (ambientLightDetected)
-                status |= (byte)IDeviceTypeAFlags.ERROR_AMBIENT_LIGHT;
+                status |= IDeviceTypeBConst.STATUS_AMBIENT_LIGHT_DETECTED;
 
             var measurement = CalibrateData(status, raw, cCoeff);
             var commandStatus = IDeviceTypeBConst.GetCommandStatus(status);

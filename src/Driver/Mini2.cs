@@ -1,7 +1,5 @@
 using NordeLix.Driver.Mini2Extensions;
 using NordeLix.Driver.Pro2Extensions;
-using NordeLix.Interfaces;
-using NordeLix.Net;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -221,14 +219,14 @@ namespace NordeLix.Driver
             if (messageStatus != CommandStatus.Success)
                 return new DeviceResult(messageStatus);
 
-            // Temperature coefficients and both calibration sets (D50_2 and M0) must exist before
+            // Temperature coefficients and both calibration sets (D50_2 and D65_10) must exist before
             // the LED is touched, so missing calibration data fails without using the device.
             var TK = Device?.GetTemperatureCoefficients(ReferenceWhite.D50_2);
             if (TK == null)
                 return new DeviceResult(CommandStatus.ErrorInternal);
             if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D50_2, out var calK))
                 return new DeviceResult(CommandStatus.ErrorInternal);
-            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.M0, out var calM0))
+            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D65_10, out var calM0))
                 return new DeviceResult(CommandStatus.ErrorInternal);
 
             var cCoeff = new Tuple<CalibrationCoefficients, CalibrationCoefficients>(calK, calM0);
@@ -248,9 +246,9 @@ namespace NordeLix.Driver
                         // Temperatures are (field, factory); a missing device value becomes
                         // short.MinValue.
                         var temp = new Tuple<int, int>(Device?.FieldTemperature ?? short.MinValue, Device?.FactoryTemperature ?? short.MinValue);
-                        byte? status = IDeviceTypeAFlags.SCAN_SUCCESS;
+                        byte? status = IDeviceTypeBConst.STATUS_SCAN_COMPLETED;
                         if (ambientStatus == CommandStatus.ErrorAmbientLight)
-                            status |= IDeviceTypeAFlags.ERROR_AMBIENT_LIGHT;
+                            status |= IDeviceTypeBConst.STATUS_AMBIENT_LIGHT_DETECTED;
 
                         var commandStatus = IDeviceTypeBConst.GetCommandStatus(status);
                         // The scan-completed check comes before calibration, so no calibration

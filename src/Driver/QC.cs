@@ -777,7 +777,7 @@ namespace NordeLix.Driver
                 for (int i = 0; i < gain.Length; i++)
                 {
                     var xraw = gain[i] * raw[i];
-                    calVal[i] = DataUtils.IsFinite(xraw) ? (int)Math.Round(xraw) : 0;
+                    calVal[i] = double.IsFinite(xraw) ? (int)Math.Round(xraw) : 0;
                 }
 
                 return calVal;
