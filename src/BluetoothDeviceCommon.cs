@@ -68,7 +68,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
     private const int MinVerBuildConnectionParameter = 22000;
 
     // state
-    private DeviceState _State  = DeviceState.Idle;
+    private DeviceState _State  = DeviceState.Disconnected;
     public DeviceState State => _State;
     protected void SetState(DeviceState state, DeviceStatus status = DeviceStatus.Success)
     {
@@ -145,8 +145,8 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
         // 1. check state
         switch (this.State)
         {
-            case DeviceState.Idle:              break; // OK
-            case DeviceState.Connected:         return DeviceStatus.Success; // OK
+            case DeviceState.Disconnected:      break; // OK
+            case DeviceState.Idle:              return DeviceStatus.Success; // OK
             default:                            return DeviceStatus.ErrorInternal;
         }
 
@@ -176,8 +176,6 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
                 (
                     operation: NativeDevice.GetGattServicesAsync(BluetoothCacheMode.Uncached),
                     timeout: TimeSpan.FromMilliseconds(DISCOVER_TIMEOUT_MS),
-                    // disable logging, because we're retrying
-                    logExceptionAsError: false
                 );
 
             if (servicesResult == null)
@@ -223,7 +221,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
             (
                 operations: asyncOperations,
                 timeout: TimeSpan.FromMilliseconds(CHARACTERISTIC_TIMEOUT_MS),
-                defaultValueOnTimeout: []
+                fallback: []
             );
 
         if (allCharacteristicsResults.Length == 0)
@@ -342,7 +340,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
                         GattClientCharacteristicConfigurationDescriptorValue.Notify
                     ),
                 timeout: TimeSpan.FromMilliseconds(SUBSCRIBE_TIMEOUT_MS),
-                defaultOnTimeout: GattCommunicationStatus.Unreachable
+                fallback: GattCommunicationStatus.Unreachable
             );
             if (result != GattCommunicationStatus.Success)
             {
@@ -373,10 +371,9 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
             (
                 operation: characteristic.ReadValueAsync(cacheMode),
                 timeout: TimeSpan.FromMilliseconds(QUERY_TIMEOUT_MS),
-                defaultOnTimeout: null,
-                logExceptionAsError: true
+                fallback: null
             );
-        if (result == null)
+        if (result == null || result.Status != GattCommunicationStatus.Success)
         {
             return null;
         }
@@ -411,8 +408,8 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
 
     protected void OnBatteryStateChanged(int newState)
     {
-        this.InternalBatteryStateChanged?.Invoke(this, new BatteryStateEventArgs(newState));
         this.BatteryQueue.Enqueue(newState);
+        this.InternalBatteryStateChanged?.Invoke(this, new BatteryStateEventArgs(newState));
     }
 
     protected void OnExtPowerStateChanged(bool newState)

@@ -52,7 +52,7 @@ namespace NordeLix
         }
 
         /// <summary>
-        /// Builds a new map on every get. Slot 0 maps to D65 and slot 1 to D50; a slot with
+        /// Builds a new map on every get. Slot 0 maps to D50_2 and slot 1 to D65_10; a slot with
         /// incomplete data has no entry, so the map may be empty.
         /// </summary>
         public Dictionary<ReferenceWhite, CalibrationCoefficients> CoefficientMap
@@ -60,13 +60,13 @@ namespace NordeLix
             get
             {
                 Dictionary<ReferenceWhite, CalibrationCoefficients> map = new Dictionary<ReferenceWhite, CalibrationCoefficients>();
-                if (TryGetCoeff(0, out CalibrationCoefficients coeff0))
+                if (TryGetCoeff(IDeviceTypeAConst.COEFF_SLOT_D50_2, out CalibrationCoefficients coeff0))
                 {
-                    map[ReferenceWhite.D65] = coeff0;
+                    map[ReferenceWhite.D50_2] = coeff0;
                 }
-                if (TryGetCoeff(1, out CalibrationCoefficients coeff1))
+                if (TryGetCoeff(IDeviceTypeAConst.COEFF_SLOT_D65_10, out CalibrationCoefficients coeff1))
                 {
-                    map[ReferenceWhite.D50] = coeff1;
+                    map[ReferenceWhite.D65_10] = coeff1;
                 }
                 return map;
             }
@@ -468,14 +468,14 @@ namespace NordeLix
         }
 
         /// <summary>
-        /// Field temperature notifications update the stored value; power and battery notifications
+        /// Field temperature and ready notifications update the stored value; power and battery notifications
         /// are passed to their change handlers. Scan data notifications are handled by the per-scan
         /// handler in RequestScanAsync.
         /// </summary>
         protected override void OnCharacteristicValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             base.OnCharacteristicValueChanged(sender, args);
-            if (sender.Uuid == new Guid("bebc4018-c4ba-e4a6-4422-dbb176d3a537"))
+            if (sender.Uuid == new Guid("bebc4018-c4ba-e4a6-4422-dbb176d3a537") || sender.Uuid == new Guid("bebc4005-c4ba-e4a6-4422-dbb176d3a537"))
             {
                 DataReader dataReader = DataReader.FromBuffer(args.CharacteristicValue);
                 byte[] bytes = new byte[dataReader.UnconsumedBufferLength];

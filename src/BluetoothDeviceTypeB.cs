@@ -9,7 +9,6 @@ using Windows.Storage.Streams;
 
 namespace NordeLix
 {
-    using static ILoggerConst;
     using static IDeviceTypeBConst;
 
     internal class BluetoothDeviceTypeB : BluetoothDeviceCommon, IDeviceTypeB
@@ -90,6 +89,7 @@ namespace NordeLix
         public override async Task<byte?> UnlockAsync()
         {
             var dataWriter = new DataWriter();
+            dataWriter.WriteByte(START_UNLOCK);
             dataWriter.WriteBytes(UNLOCK_APPLICATION);
             return await RunCommandAsync(dataWriter.DetachBuffer(), new Guid("72d513ff-b0da-4368-952f-dd2a64db5b61"));
         }
@@ -327,7 +327,7 @@ namespace NordeLix
         public async Task<byte?> SpectroFieldCalibrationLegacyAsync(string tileKey)
         {
             // An invalid tile key is rejected before anything is sent to the device.
-            if (!IsTileKeyValid(this, tileKey)) { return null; }
+            if (!this.IsTileKeyValid(tileKey)) { return null; }
 
             var dataWriter = new DataWriter();
             dataWriter.WriteByte(183);
@@ -343,7 +343,10 @@ namespace NordeLix
         public async Task<byte?> StartScanAsync()
         {
             if (UsesLegacyMode) { return null; }
-            return await StartScanLegacyAsync();
+
+            var dataWriter = new DataWriter();
+            dataWriter.WriteByte(START_SCAN_2);
+            return await RunCommandAsync(dataWriter.DetachBuffer(), new Guid("72d511fe-b0da-4368-952f-dd2a64db5b61"));
         }
 
         public async Task<byte[]> GetSpectralDataAsync(ScanMode mode)
@@ -470,16 +473,21 @@ namespace NordeLix
         {
             if (UsesLegacyMode) { return null; }
 
-            return await SpectroFieldCalibrationLegacyAsync(tileKey);
+            if (!this.IsTileKeyValid(tileKey)) { return null; }
+
+            var dataWriter = new DataWriter();
+            dataWriter.WriteByte(START_2_FIELD_CALIBRATION);
+            dataWriter.WriteBytes(Encoding.ASCII.GetBytes(tileKey));
+            return await RunCommandAsync(dataWriter.DetachBuffer(), new Guid("72d513ff-b0da-4368-952f-dd2a64db5b61"));
         }
 
 #endregion
 
         public async Task<bool?> SetParameterBatchAsync(DeviceParameter param, byte offset)
         {
-            // Only these two device types accept batch writes and saving field calibration. Other
+            // Only these device types accept batch writes and saving field calibration. Other
             // types get null without contacting the device.
-            bool typeBFirmware = (Type == DeviceType.Spectro2 || Type == DeviceType.Colorimeter4);
+            bool typeBFirmware = (Type == DeviceType.Spectro2 || Type == DeviceType.Mini3 || Type == DeviceType.SpectroL);
             if (!typeBFirmware) { return null; }
 
             // A batch chunk must be exactly 16 bytes. The offset is sent as a single byte, so it
@@ -499,7 +507,7 @@ namespace NordeLix
 
         public async Task<bool?> SaveFieldCalibrationAsync(ulong time)
         {
-            bool typeBFirmware = (Type == DeviceType.Spectro2 || Type == DeviceType.Colorimeter4);
+            bool typeBFirmware = (Type == DeviceType.Spectro2 || Type == DeviceType.Mini3 || Type == DeviceType.SpectroL);
             if (!typeBFirmware) { return null; }
 
             var dataWriter = new DataWriter();
@@ -685,9 +693,10 @@ namespace NordeLix
                 notifyCharacteristic.ValueChanged -= onResponseValueChanged;
                 return null;
             }
-            // Await for response from the notify characteristic
-            byte? result = await completionSource.Task;
-            SetState(DeviceState.Idle, DeviceStatus.Success);
+            // Await for response from the notify characteristic; a missing reply gives null
+            byte? result = await TaskUtils.TaskWithTimeout(completionSource.Task, TimeSpan.FromMilliseconds(5000), null);
+            notifyCharacteristic.ValueChanged -= onResponseValueChanged;
+            SetState(DeviceState.Idle, result.HasValue ? DeviceStatus.Success : DeviceStatus.ErrorTimeout);
             return result;
         }
 

@@ -1,4 +1,3 @@
-using Welrevan.Common;
 using System.Timers;
 using System.IO.Ports;
 using System.Diagnostics;
@@ -91,9 +90,9 @@ namespace NordeLix
         // Connection to device management =======================================================
         public virtual Task<DeviceStatus> ConnectAsync()
         {
-            // A connect is attempted only from Uninitialized. After Disconnected the state never
-            // returns to Uninitialized here, so reconnecting needs a new instance.
-            if (State == DeviceState.Uninitialized)
+            // A connect is attempted only from Disconnected, the state before the first connect
+            // and after every disconnect.
+            if (State == DeviceState.Disconnected)
             {
                 // Leftover handles from an earlier attempt are released first so the old watcher
                 // and port events stop firing.
@@ -259,7 +258,7 @@ namespace NordeLix
                     try
                     {
                         Port.Write(txBytes, 0, txBytes.Length);
-                        var nextState = clearBusy ? DeviceState.Idle : DeviceState.BusyGeneric;
+                        var nextState = clearBusy ? DeviceState.Idle : DeviceState.BusyRunningCommand;
                         SetState(nextState);
                         return true;
                     }
@@ -267,7 +266,7 @@ namespace NordeLix
                     {
                         // A write timeout keeps the port open. The state returns to what the
                         // caller asked for, and ErrorTimeout is reported.
-                        var nextState = clearBusy ? DeviceState.Idle : DeviceState.BusyGeneric;
+                        var nextState = clearBusy ? DeviceState.Idle : DeviceState.BusyRunningCommand;
                         SetState(nextState, DeviceStatus.ErrorTimeout);
                         return false;
                     }
@@ -377,7 +376,7 @@ namespace NordeLix
                 Port.DataReceived += OnDataReceived;
             }
 
-            // clearBusy false leaves the state BusyGeneric after the write, so no other
+            // clearBusy false leaves the state BusyRunningCommand after the write, so no other
             // WriteBufferAsync call (which needs Idle) can interleave until this reply completes.
             if (await WriteBufferAsync(txBytes, clearBusy: false)) // NOTE: clearBusy is false
             {
@@ -391,9 +390,12 @@ namespace NordeLix
 
             var status = await completionSource.Task;
 
-            // This always sets Idle, even after a failure, so the next command can be sent. It
-            // also reports the final status through InternalStateChanged.
-            SetState(DeviceState.Idle, status);
+            // This sets Idle, even after a failure, so the next command can be sent, unless the
+            // write disconnected. It also reports the final status through InternalStateChanged.
+            if (State != DeviceState.Disconnected)
+            {
+                SetState(DeviceState.Idle, status);
+            }
 
             // Any non-success status returns an empty array, so partial data is dropped and
             // callers cannot tell a timeout from an empty reply by the bytes alone.

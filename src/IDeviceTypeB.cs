@@ -56,6 +56,44 @@ namespace NordeLix
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
         };
 
+        /// <summary>
+        /// Serial command opcodes: the plain names are the legacy commands, the _2 names the new ones.
+        /// </summary>
+        public const byte START_GET_PARAMETER = (byte)CommandTypeB.GET_PARAMETER;
+        public const byte START_SET_PARAMETER = (byte)CommandTypeB.SET_PARAMETER;
+        public const byte START_SYNC_FLASH = (byte)CommandTypeB.SYNC_FLASH;
+        public const byte START_SET_PARAMETER_BATCH = (byte)CommandTypeB.SET_PARAMETER_BATCH;
+        public const byte START_SCAN = (byte)CommandTypeB.START_SCAN_LEGACY;
+        public const byte START_GET_SPECTRAL_DATA = (byte)CommandTypeB.GET_SPECTRAL_DATA_LEGACY;
+        public const byte START_GET_TEMPERATURE = (byte)CommandTypeB.GET_TEMPERATURE_DATA_LEGACY;
+        public const byte START_GET_SCAN_SETTINGS = (byte)CommandTypeB.GET_SCAN_SETTINGS_LEGACY;
+        public const byte START_FIELD_CALIBRATION = (byte)CommandTypeB.SPECTRO_FIELD_CAL_LEGACY;
+        public const byte START_SCAN_2 = (byte)CommandTypeB.START_SCAN;
+        public const byte START_GET_SPECTRAL_DATA_2 = (byte)CommandTypeB.GET_SPECTRAL_DATA;
+        public const byte START_GET_TEMPERATURE_2 = (byte)CommandTypeB.GET_TEMPERATURE_DATA;
+        public const byte START_GET_SCAN_SETTINGS_2 = (byte)CommandTypeB.GET_SCAN_SETTINGS;
+        public const byte START_2_FIELD_CALIBRATION = (byte)CommandTypeB.SPECTRO_FIELD_CAL;
+        public const byte START_SAVE_FIELD_CALIBRATION = (byte)CommandTypeB.MINI_SAVE_FIELD_CAL;
+        public const byte START_UNLOCK = (byte)CommandTypeB.DEVICE_UNLOCK;
+        public const byte START_FB_TEST = (byte)CommandTypeB.FEEDBACK_TEST;
+
+        /// <summary>
+        /// Reply lengths: 31 float32 reflectance values; 4 (legacy) or 3 bytes of scan settings.
+        /// </summary>
+        public const uint RESPONSE_LENGTH_GET_SPECTRAL_DATA = 31 * sizeof(float);
+        public const uint RESPONSE_LENGTH_GET_SCAN_SETTINGS = 4;
+        public const uint RESPONSE_LENGTH_GET_SCAN_SETTINGS_2 = 3;
+
+        /// <summary>
+        /// Identification parameters; the version strings have no fixed length.
+        /// </summary>
+        public const ushort PARAMETER_NOTE = DeviceParameter.Consts.CONFIG_NOTE_KEY;
+        public const ushort PARAMETER_SERIAL = DeviceParameter.Consts.PIXEL_SERIAL_KEY;
+        public const ushort PARAMETER_SERIAL_SPECTRO2 = DeviceParameter.Consts.CALIBRATION_SERIAL_KEY;
+        public const ushort PARAMETER_HARDWARE = 0xC002;
+        public const ushort PARAMETER_FIRMWARE = 0xC003;
+        public const ushort PARAMETER_SOFTWARE = 0xC004;
+
         #endregion
         
         #region "EXTENSION METHODS"

@@ -159,6 +159,13 @@ namespace NordeLix {
         /// </summary>
         FEEDBACK_TEST_MODE = Byte.MaxValue,
     }
+
+    /// <summary>
+    /// Which temperatures a type B temperature read asks for.
+    /// </summary>
+    internal enum TemperatureType : byte {
+        SENSOR = 0x00,
+    }
     #endregion Commands
 
     #region Errors

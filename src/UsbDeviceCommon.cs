@@ -189,7 +189,7 @@ namespace NordeLix
 				var writeTask = NativeDevice.OutputStream.WriteAsync(txBytes.AsBuffer());
 				var writtenByteCount = await writeTask;
 
-				var state = clearBusy ? DeviceState.Idle : DeviceState.BusyGetResponse;
+				var state = clearBusy ? DeviceState.Idle : DeviceState.BusyRunningCommand;
 				// A partial write counts as failure even though the state still advances.
 				var status = (writtenByteCount == txLen) ? DeviceStatus.Success : DeviceStatus.ErrorInternal;
 				SetState(state, status);

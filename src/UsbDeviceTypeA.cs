@@ -212,7 +212,7 @@ namespace NordeLix
 
             // The command byte comes first, followed by the 20 payload bytes, which makes 21 bytes
             // in total and matches COMMAND_LENGTH_BYTES.
-            List<byte> data = new() { (byte)CommandTypeA.UNLOCK_APPLICATION };
+            List<byte> data = new() { (byte)CommandTypeA.DEVICE_UNLOCK };
             data.AddRange(IDeviceTypeBConst.UNLOCK_APPLICATION);
 
             if (await WriteBufferAsync(data.ToArray(), true))
@@ -263,7 +263,7 @@ namespace NordeLix
             
             Array.Clear(bytesOut, 0, bytesOut.Length);
 
-            bytesOut[0] = (byte)CommandTypeA.SCAN;
+            bytesOut[0] = (byte)CommandTypeA.REQUEST_SCAN;
             
             // There are four 16-bit words, so 8 bytes are expected. A short or failed reply gives
             // a length other than 4 and an empty result.
@@ -299,10 +299,10 @@ namespace NordeLix
         /// Whether or not the device is unlockable at all.
         /// </summary>
         private bool IsUnlockable =>
-            Type == DeviceType.Full1 ||
-            Type == DeviceType.Full2 ||
+            Type == DeviceType.Pro2 ||
+            Type == DeviceType.QC ||
             Type == DeviceType.Mini2 ||
-            Type == DeviceType.Micro;
+            Type == DeviceType.Pro;
 
         /// <summary>
         /// Whether or not this driver is using legacy calibration mode.
@@ -314,8 +314,8 @@ namespace NordeLix
                 switch (Type)
                 {
                     case DeviceType.Mini2:
-                    case DeviceType.Full1:
-                    case DeviceType.Full2:
+                    case DeviceType.Pro2:
+                    case DeviceType.QC:
                         // Any firmware below major 4 is legacy. Note that from major 4 upward, a
                         // minor of 1 or less is also legacy on every major, so for example 5.1
                         // counts as legacy.
@@ -329,7 +329,7 @@ namespace NordeLix
                         }
                         return false;
                     default:
-                        // Every type not listed, including Micro, is always treated as legacy.
+                        // Every type not listed, including Pro, is always treated as legacy.
                         return true;
                 }
             }
@@ -345,9 +345,9 @@ namespace NordeLix
                 switch (Type)
                 {
                     case DeviceType.Mini2:
-                    case DeviceType.Micro:
-                    case DeviceType.Full1:
-                    case DeviceType.Full2:
+                    case DeviceType.Pro:
+                    case DeviceType.Pro2:
+                    case DeviceType.QC:
                         return true;
                     default:
                         return false;
@@ -401,7 +401,7 @@ namespace NordeLix
             
             Array.Clear(bytesOut, 0, bytesOut.Length);
             
-            bytesOut[0] = (byte)CommandTypeA.READ_NOTE;
+            bytesOut[0] = (byte)CommandTypeA.READ_NOTES;
 
             byte[] bytesIn = await WriteBufferWithResponseAsync(bytesOut, 20);
             
@@ -592,7 +592,7 @@ namespace NordeLix
             
             Array.Clear(bytesOut, 0, bytesOut.Length);
 
-            bytesOut[0] = (byte)CommandTypeA.READ_TEMP_SAVED_CAL;
+            bytesOut[0] = (byte)CommandTypeA.READ_SAVED_TEMPERATURE;
            
             byte[] bytesIn = await WriteBufferWithResponseAsync(bytesOut, 2);
 
@@ -616,7 +616,7 @@ namespace NordeLix
             
             Array.Clear(bytesOut, 0, bytesOut.Length);
 
-            bytesOut[0] = (byte)CommandTypeA.READ_TEMP_CURRENT_CAL;
+            bytesOut[0] = (byte)CommandTypeA.READ_AMBIENT_TEMPERATURE;
             
             byte[] bytesIn = await WriteBufferWithResponseAsync(bytesOut, 2);
  

@@ -337,10 +337,11 @@ namespace NordeLix
 
         public async Task<bool?> SetParameterBatchAsync(DeviceParameter param, byte offset)
         {
-            // Only Spectro 2 and Spectro L accept batch writes. Other models get null.
+            // Only Spectro 2, Mini 3 and Spectro L accept batch writes. Other models get null.
             switch (Type)
             {
                 case DeviceType.Spectro2:
+                case DeviceType.Mini3:
                 case DeviceType.SpectroL:
                     break;
 
@@ -370,6 +371,7 @@ namespace NordeLix
             switch (Type)
             {
                 case DeviceType.Spectro2:
+                case DeviceType.Mini3:
                 case DeviceType.SpectroL:
                     break;
 

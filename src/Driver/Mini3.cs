@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using NordeLix.DataUtils;
-using NordeLix.DeviceAdapter;
 using NordeLix.Driver.Mini3Extensions;
-using NordeLix.Logger;
 
 namespace NordeLix.Driver
 {
@@ -380,7 +377,7 @@ namespace NordeLix.Driver
 		public override void OnInternalStateChanged(object? sender, InternalStateChangeEventArgs args)
 		{
 			// Disconnect.
-			if (args.NewState == InternalDeviceState.Disconnected && Device != null)
+			if (args.NewState == DeviceState.Disconnected && Device != null)
 			{
 				Device.InternalStateChanged -= OnInternalStateChanged;
 				Device.InternalBatteryStateChanged -= OnInternalBatteryStateChanged;
@@ -599,7 +596,7 @@ namespace NordeLix.Driver
 			}
 
 			// Write calibration date.
-			var saveResult = await Device?.SaveFieldCalibrationAsync(DataUtils.DataUtils.CurrentTimeMillis());
+			var saveResult = await Device?.SaveFieldCalibrationAsync(DataUtils.CurrentTimeMillis());
 			if (saveResult != true)
 			{
 				return new DeviceResult(CommandStatus.ErrorInternal, measureResult.Measurements);

@@ -87,9 +87,9 @@ namespace NordeLix.Driver
         {
             var keys = new List<ushort>
             {
-                DeviceParameterKeys.SPECTRO2_PARAM_TILE_SCAN_COUNT,
-                DeviceParameterKeys.SPECTRO2_PARAM_TEMPERATURE_FIELD,
-                DeviceParameterKeys.SPECTRO2_PARAM_TILE_CALIB_TIME,
+                DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY,
+                DeviceParameter.Consts.FIELD_TEMPERATURE_SPECTRO_KEY,
+                DeviceParameter.Consts.FIELD_TICKS_KEY,
             };
             return await ReadParamsAsync(keys);
         }
@@ -98,10 +98,10 @@ namespace NordeLix.Driver
         {
             var keys = new List<ushort>
             {
-                DeviceParameterKeys.SPECTRO2_PARAM_CALIBRATION_ENABLED,
-                DeviceParameterKeys.SPECTRO2_PARAM_TEMPERATURE_COMPENSATION_ENABLED,
-                DeviceParameterKeys.SPECTRO2_PARAM_HAPTIC_FEEDBACK_ENABLED,
-                DeviceParameterKeys.SPECTRO2_PARAM_RGB_LED_FEEDBACK_ENABLED,
+                DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY,
+                DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY,
+                DeviceParameter.Consts.HAPTIC_ENABLED_KEY,
+                DeviceParameter.Consts.RGB_ENABLED_KEY,
             };
             return await ReadParamsAsync(keys);
         }
@@ -110,25 +110,25 @@ namespace NordeLix.Driver
         {
             switch (param.Key)
             {
-                case DeviceParameterKeys.SPECTRO2_PARAM_TILE_SCAN_COUNT:
+                case DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY:
                     _ScanCount = param.UIntValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_TEMPERATURE_FIELD:
+                case DeviceParameter.Consts.FIELD_TEMPERATURE_SPECTRO_KEY:
                     _FieldTemperature = (short)param.ShortValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_TILE_CALIB_TIME:
+                case DeviceParameter.Consts.FIELD_TICKS_KEY:
                     _FieldCalibrationTicks = param.ULongValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_CALIBRATION_ENABLED:
+                case DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY:
                     _FieldCalibrationEnabled = param.BoolValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_TEMPERATURE_COMPENSATION_ENABLED:
+                case DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY:
                     _TemperatureCompensationEnabled = param.BoolValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_HAPTIC_FEEDBACK_ENABLED:
+                case DeviceParameter.Consts.HAPTIC_ENABLED_KEY:
                     _HapticFeedbackEnabled = param.BoolValue;
                     break;
-                case DeviceParameterKeys.SPECTRO2_PARAM_RGB_LED_FEEDBACK_ENABLED:
+                case DeviceParameter.Consts.RGB_ENABLED_KEY:
                     _RgbFeedbackEnabled = param.BoolValue;
                     break;
                 default:
@@ -252,18 +252,18 @@ namespace NordeLix.Driver
         public override bool FieldCalibrationDue => FieldCalibrationDueTime || FieldCalibrationDueTemperature;
         public override double FieldCalibrationMaxDelta { get => _FieldCalibrationMaxDelta; set => _FieldCalibrationMaxDelta = value; }
         public override bool FieldCalibrationEnabled => _FieldCalibrationEnabled.GetValueOrDefault();
-        public override async Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameterKeys.SPECTRO2_PARAM_CALIBRATION_ENABLED);
+        public override async Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY);
 
         public override bool SupportsTemperatureCompensation => true;
         public override bool TemperatureCompensationEnabled => _TemperatureCompensationEnabled.GetValueOrDefault();
-        public override async Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameterKeys.SPECTRO2_PARAM_TEMPERATURE_COMPENSATION_ENABLED);
+        public override async Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY);
 
         public override bool SupportsHapticFeedback => true;
         public override bool HapticFeedbackEnabled => _HapticFeedbackEnabled.GetValueOrDefault();
-        public override async Task<DeviceResult> SetHapticFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameterKeys.SPECTRO2_PARAM_HAPTIC_FEEDBACK_ENABLED);
+        public override async Task<DeviceResult> SetHapticFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.HAPTIC_ENABLED_KEY);
         public override bool SupportsRgbFeedback => true;
         public override bool RgbFeedbackEnabled => _RgbFeedbackEnabled.GetValueOrDefault();
-        public override async Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameterKeys.SPECTRO2_PARAM_RGB_LED_FEEDBACK_ENABLED);
+        public override async Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.RGB_ENABLED_KEY);
 
         public override async Task<DeviceStatus> ConnectAsync()
         {
@@ -304,7 +304,7 @@ namespace NordeLix.Driver
 
         public override void OnInternalStateChanged(object sender, InternalStateChangeEventArgs args)
         {
-            if (args.NewState == InternalDeviceState.Disconnected && Device != null)
+            if (args.NewState == DeviceState.Disconnected && Device != null)
             {
                 Device.InternalStateChanged -= OnInternalStateChanged;
                 Device.InternalBatteryStateChanged -= OnInternalBatteryStateChanged;
@@ -414,7 +414,7 @@ namespace NordeLix.Driver
 
         private async Task<DeviceResult> WriteCalibrationTimeAsync(ulong javaTicks)
         {
-            var tileTimeParam = new DeviceParameter(DeviceParameterKeys.SPECTRO2_PARAM_TILE_CALIB_TIME, 0, DataUtils.AsByteArray(javaTicks));
+            var tileTimeParam = new DeviceParameter(DeviceParameter.Consts.FIELD_TICKS_KEY, 0, DataUtils.AsByteArray(javaTicks));
             var tileTimeRet = await Device?.SetParameterAsync(tileTimeParam);
             CommandStatus status = tileTimeRet == true ? CommandStatus.Success : CommandStatus.ErrorInternal;
             if (!tileTimeRet.HasValue)

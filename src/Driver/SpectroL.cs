@@ -94,9 +94,9 @@ internal class SpectroL : IDriver
     {
         var keys = new List<ushort>
         {
-            ParamConst.PARAM_TOTAL_SCAN_COUNT,
-            ParamConst.PARAM_REF_TEMPERATURE,
-            ParamConst.PARAM_REF_DATE
+            DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY,
+            DeviceParameter.Consts.FIELD_TEMPERATURE_SPECTRO_KEY,
+            DeviceParameter.Consts.FIELD_TICKS_KEY
         };
 
         return ReadParamsAsync(keys);
@@ -106,10 +106,10 @@ internal class SpectroL : IDriver
     {
         var keys = new List<ushort>
         {
-            ParamConst.PARAM_VOLUNTARY_REFERENCE_UPDATE,
-            ParamConst.PARAM_TEMPERATURE_COMPENSATION,
-            ParamConst.PARAM_HAPTIC_FEEDBACK_ENABLED,
-            ParamConst.PARAM_COLOR_NAME_FEEDBACK_ENABLED
+            DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY,
+            DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY,
+            DeviceParameter.Consts.HAPTIC_ENABLED_KEY,
+            DeviceParameter.Consts.RGB_ENABLED_KEY
         };
 
         return ReadParamsAsync(keys);
@@ -122,31 +122,31 @@ internal class SpectroL : IDriver
     {
         switch (param.Key)
         {
-            case ParamConst.PARAM_TOTAL_SCAN_COUNT:
+            case DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY:
                 _ScanCount = param.UIntValue;
                 break;
 
-            case ParamConst.PARAM_REF_TEMPERATURE:
+            case DeviceParameter.Consts.FIELD_TEMPERATURE_SPECTRO_KEY:
                 _FieldTemperature = param.ShortValue;
                 break;
 
-            case ParamConst.PARAM_REF_DATE:
+            case DeviceParameter.Consts.FIELD_TICKS_KEY:
                 _FieldCalibrationTicks = param.ULongValue;
                 break;
 
-            case ParamConst.PARAM_VOLUNTARY_REFERENCE_UPDATE:
+            case DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY:
                 _FieldCalibrationEnabled = param.BoolValue;
                 break;
 
-            case ParamConst.PARAM_TEMPERATURE_COMPENSATION:
+            case DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY:
                 _TemperatureCompensationEnabled = param.BoolValue;
                 break;
 
-            case ParamConst.PARAM_HAPTIC_FEEDBACK_ENABLED:
+            case DeviceParameter.Consts.HAPTIC_ENABLED_KEY:
                 _HapticFeedbackEnabled = param.BoolValue;
                 break;
 
-            case ParamConst.PARAM_COLOR_NAME_FEEDBACK_ENABLED:
+            case DeviceParameter.Consts.RGB_ENABLED_KEY:
                 _RgbFeedbackEnabled = param.BoolValue;
                 break;
 
@@ -265,7 +265,7 @@ internal class SpectroL : IDriver
 
     public override async Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled)
     {
-        return await SetDeviceOptionBoolean(enabled, ParamConst.PARAM_VOLUNTARY_REFERENCE_UPDATE);
+        return await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY);
     }
 
     public override bool SupportsTemperatureCompensation => true;
@@ -274,7 +274,7 @@ internal class SpectroL : IDriver
 
     public override async Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled)
     {
-        return await SetDeviceOptionBoolean(enabled, ParamConst.PARAM_TEMPERATURE_COMPENSATION);
+        return await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY);
     }
 
     public override bool SupportsHapticFeedback => true;
@@ -283,7 +283,7 @@ internal class SpectroL : IDriver
 
     public override async Task<DeviceResult> SetHapticFeedbackEnabledAsync(bool enabled)
     {
-        return await SetDeviceOptionBoolean(enabled, ParamConst.PARAM_HAPTIC_FEEDBACK_ENABLED);
+        return await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.HAPTIC_ENABLED_KEY);
     }
 
     public override bool SupportsRgbFeedback => true;
@@ -292,7 +292,7 @@ internal class SpectroL : IDriver
 
     public override async Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled)
     {
-        return await SetDeviceOptionBoolean(enabled, ParamConst.PARAM_COLOR_NAME_FEEDBACK_ENABLED);
+        return await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.RGB_ENABLED_KEY);
     }
 
     #endregion
@@ -338,7 +338,7 @@ internal class SpectroL : IDriver
 
     public override void OnInternalStateChanged(object? sender, InternalStateChangeEventArgs args)
     {
-        if (args.NewState == InternalState.Disconnected && Device != null)
+        if (args.NewState == DeviceState.Disconnected && Device != null)
         {
             Device.InternalStateChanged -= OnInternalStateChanged;
             Device.InternalBatteryStateChanged -= OnInternalBatteryStateChanged;
@@ -613,9 +613,9 @@ internal class SpectroL : IDriver
                 // supported modes are exactly M0, M1 and M2.
                 var key = mode switch
                 {
-                    ScanMode.M0 => ParamConst.PARAM_WHITE_REFERENCE_M0,
-                    ScanMode.M1 => ParamConst.PARAM_WHITE_REFERENCE_M1,
-                    _ => ParamConst.PARAM_WHITE_REFERENCE_M2
+                    ScanMode.M0 => DeviceParameter.Consts.FIELD_TILE_REFERENCE_M0_KEY,
+                    ScanMode.M1 => DeviceParameter.Consts.FIELD_TILE_REFERENCE_M1_KEY,
+                    _ => DeviceParameter.Consts.FIELD_TILE_REFERENCE_M2_KEY
                 };
 
                 var param = new DeviceParameter(key, 0, DataUtils.AsByteArray(subset));
@@ -634,7 +634,7 @@ internal class SpectroL : IDriver
         var version = tileBytes.GetTileVersion();
         // The tile name is written after all reference batches are uploaded. A missing tile
         // version is written as 0.
-        var finalParam = new DeviceParameter(ParamConst.PARAM_TILE_NAME, 0, DataUtils.AsByteArray(version ?? 0));
+        var finalParam = new DeviceParameter(DeviceParameter.Consts.FIELD_TILE_REFERENCE_ID_MINI_KEY, 0, DataUtils.AsByteArray(version ?? 0));
         if (await Device?.SetParameterAsync(finalParam) != true)
         {
             var errorStatus = CommandStatus.ErrorInternal;
