@@ -175,7 +175,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
             servicesResult = await WindowsUtils.AsyncOperationWithTimeout
                 (
                     operation: NativeDevice.GetGattServicesAsync(BluetoothCacheMode.Uncached),
-                    timeout: TimeSpan.FromMilliseconds(DISCOVER_TIMEOUT_MS),
+                    timeout: TimeSpan.FromMilliseconds(DISCOVER_TIMEOUT_MS)
                 );
 
             if (servicesResult == null)

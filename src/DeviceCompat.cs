@@ -275,7 +275,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
         {
             // A missing driver counts as Disconnected, so a device with no driver always reports
             // Disconnected.
-            if ((this._Driver?.State ?? DriverState.Disconnected) == DriverState.Disconnected)
+            if ((this._Driver?.State ?? DeviceState.Disconnected) == DeviceState.Disconnected)
                 this._State = DeviceState.Disconnected;
             else
                 this._State = value;

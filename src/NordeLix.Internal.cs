@@ -231,6 +231,7 @@ namespace NordeLix {
         ErrorUnauthorized,
         ErrorInternal,
         ErrorLicense,
+        ErrorLicenseSession,
     }
 
     /// <summary>
