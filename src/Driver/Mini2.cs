@@ -279,6 +279,11 @@ namespace NordeLix.Driver
 
             var calRef1 = cCoeff.Item1.ApplyToRaw(comp);
             var calRef2 = cCoeff.Item2.ApplyToRaw(comp);
+            // An empty result is replaced by the error array, as Mini and Pro do.
+            if (calRef1.Length == 0)
+                calRef1 = CalibrationCoefficients.ERROR_ARRAY;
+            if (calRef2.Length == 0)
+                calRef2 = CalibrationCoefficients.ERROR_ARRAY;
 
             // The measurement takes the factory temperature before the field temperature, the
             // reverse of the tuple order.

@@ -115,12 +115,14 @@ namespace NordeLix.Driver.Pro2Extensions {
         }
 
         /// <summary>
-        /// Each half of the tuple is paired with its own coefficient set.
+        /// Each half of the tuple is paired with its own coefficient set. An empty result is replaced
+        /// by the error array, so the measurement always carries values.
         /// </summary>
         internal static Tuple<double[], double[]> ApplyCalibration(
             this Tuple<int[], int[]> raw,
             Tuple<CalibrationCoefficients, CalibrationCoefficients> cCoeff) {
-            return new Tuple<double[], double[]>(cCoeff.Item1.ApplyToRaw(raw.Item1), cCoeff.Item2.ApplyToRaw(raw.Item2));
+            double[] OrError(double[] cal) => cal.Length == 0 ? CalibrationCoefficients.ERROR_ARRAY : cal;
+            return new Tuple<double[], double[]>(OrError(cCoeff.Item1.ApplyToRaw(raw.Item1)), OrError(cCoeff.Item2.ApplyToRaw(raw.Item2)));
         }
         #endregion Calibration
     }
