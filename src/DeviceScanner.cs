@@ -39,17 +39,22 @@ public class DeviceScanner : IDeviceScanner
     /// </summary>
     public async Task<DeviceScannerState> InitializeAsync()
     {
-        this.State = LicenseManager.State == LicenseManagerState.Active
-            ? await this.InitializeAdapterAsync()
-            : DeviceScannerState.ErrorLicense;
+        if (LicenseManager.State == LicenseManagerState.Active)
+        {
+            await this.InitializeAdapterAsync();
+        }
+        else
+        {
+            this.State = DeviceScannerState.ErrorLicense;
+        }
         this.ScannerCreated?.Invoke(this, new ScannerCreatedEventArgs(this.State));
         return this.State;
     }
 
-    private async Task<DeviceScannerState> InitializeAdapterAsync()
+    private async Task InitializeAdapterAsync()
     {
         var adapter = await BluetoothAdapter.GetDefaultAsync();
-        return adapter == null ? DeviceScannerState.ErrorBluetoothUnavailable : DeviceScannerState.Idle;
+        this.State = adapter == null ? DeviceScannerState.ErrorBluetoothUnavailable : DeviceScannerState.Idle;
     }
 
     /// <summary>
