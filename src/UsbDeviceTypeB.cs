@@ -215,7 +215,7 @@ namespace NordeLix
             }
 
             // Decode temperature. LED measurement is in 0.25°C increments, others in 0.0625°C increments.
-            var intArr = DataUtils.AsUShortArray(spectrumData);
+            var intArr = DataUtils.AsShortArray(spectrumData);
             var result = new float[intArr.Length];
             for (int i = 0; i < intArr.Length; i++)
             {
@@ -292,7 +292,7 @@ namespace NordeLix
             }
 
             // Decode temperature. LED measurement is in 0.25°C increments, others in 0.0625°C increments.
-            var intArr = DataUtils.AsUShortArray(spectrumData);
+            var intArr = DataUtils.AsShortArray(spectrumData);
             var result = new float[intArr.Length];
             for (int i = 0; i < intArr.Length; i++)
             {

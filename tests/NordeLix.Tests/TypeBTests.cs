@@ -79,6 +79,7 @@ public class TypeBTests
         var legacy = PlugTypeB(DeviceType.Spectro2, "F1.9.0");
         var current = PlugTypeB(DeviceType.Spectro2);
         var mini3 = PlugTypeB(DeviceType.Mini3);
+        legacy.Temperatures = current.Temperatures = [25, -4.5f];
         try
         {
             var device = new UsbDeviceTypeB(legacy.PortName!, DeviceType.Spectro2);
@@ -89,6 +90,7 @@ public class TypeBTests
             Assert.Equal(CommandStatus.Success, result.Status);
             AssertSpectrum(legacy.SpectrumM0, result.Measurements[ScanMode.M0], ScanMode.M0);
             AssertSpectrum(legacy.SpectrumM1, result.Measurements[ScanMode.M1], ScanMode.M1);
+            Assert.Equal(-4.5f, result.Measurements[ScanMode.M1].TScan);
             Assert.Equal(CommandStatus.ErrorNotSupported, (await spectro2.MeasureAsync(ScanMode.M2)).Status);
             Assert.DoesNotContain(legacy.Commands, c => c[0] == 0xC0);
 
@@ -97,6 +99,7 @@ public class TypeBTests
             spectro2 = await ReadSettingsAsync(Attach(new Spectro2(device), device));
             result = await spectro2.MeasureAsync(ScanMode.M2);
             AssertSpectrum(current.SpectrumM2, result.Measurements[ScanMode.M2], ScanMode.M2);
+            Assert.Equal(-4.5f, result.Measurements[ScanMode.M2].TScan);
             Assert.True(Sent(current, 0xC0) && Sent(current, 0xC1, (byte)ScanMode.M2));
             Assert.DoesNotContain(current.Commands, c => c[0] == 0xB0);
 
