@@ -128,6 +128,13 @@ public class ColourTests
 
         Close(new[] { 0.0, 0, 0, 0 }, ColorUtils.XyzToCmyk(d50, d50, false), 0.01);
         Assert.True(ColorUtils.XyzToCmyk(new[] { 0.0, 0, 0 }, d50, false)[3] > 0.9);
+        Close(new[] { 16.0, 0, 0 }, ColorUtils.XyzToLab(ColorUtils.CmykToXyz(new[] { 0.0, 0, 0, 1 }, d50, false), d50), 0.5);
+
+        // black-point compensation maps the tables' black of L* 16 onto black, and keeps white
+        Close(new[] { 0.0, 0, 0 }, ColorUtils.CmykToXyz(new[] { 0.0, 0, 0, 1 }, d50, true), 1e-5);
+        Assert.True(ColorUtils.XyzToCmyk(new[] { 0.0, 0, 0 }, d50, true)[3] >= 0.99);
+        Close(new[] { 0.0, 0, 0, 0 }, ColorUtils.XyzToCmyk(d50, d50, true), 0.01);
+        Close(d50, ColorUtils.CmykToXyz(new[] { 0.0, 0, 0, 0 }, d50, true), 1e-3);
 
         var xyz = ColorUtils.LabToXyz(new[] { 55.0, 20.0, -15.0 }, d50);
         var back = ColorUtils.CmykToXyz(ColorUtils.XyzToCmyk(xyz, d50, false), d50, false);
