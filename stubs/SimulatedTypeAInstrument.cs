@@ -2,7 +2,7 @@
 namespace Stubs.Simulation;
 
 /// <summary>
-/// A type A instrument. Plugged in, it advertises LocalName at Address and answers GATT, and it is listed as a
+/// A type A instrument. Plugged in, it advertises its local name at Address and answers GATT, and it is listed as a
 /// USB serial device (UsbVendorId, UsbProductId) on a pseudo-terminal, PortName. A scan returns the reading for
 /// the LED state last set (0xFF 5000K, 0xFE 6500K, 0x00 off: ambient); readings can change between scans.
 /// An optional value that is null leaves its serial reply out, and its characteristic when null at the first Plug(),
@@ -23,14 +23,11 @@ public sealed class SimulatedTypeAInstrument
 
     public SimulatedTypeAInstrument(string localName, ulong address, ushort usbVendorId, ushort usbProductId)
     {
-        this.LocalName = localName;
         this.Address = address;
         this.UsbVendorId = usbVendorId;
         this.UsbProductId = usbProductId;
         this.radio = new SimulatedPeripheral(address, localName);
     }
-
-    public string LocalName { get; }
 
     public ulong Address { get; }
 

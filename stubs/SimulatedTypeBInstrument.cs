@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 namespace Stubs.Simulation;
 
 /// <summary>
-/// A type B instrument. Plugged in, it advertises LocalName at Address and answers GATT (commands written to 1f01,
+/// A type B instrument. Plugged in, it advertises its local name at Address and answers GATT (commands written to 1f01,
 /// status notified on 13ff, scan status on 11fe), and it is listed as a USB serial device (UsbVendorId, UsbProductId)
 /// on a pseudo-terminal, PortName, where each command is what arrives before a short pause. A scan returns the
 /// spectrum set for the mode asked; parameters are raw values by key; every command is kept in Commands.
@@ -21,18 +21,16 @@ public sealed class SimulatedTypeBInstrument
     private byte battery = 100;
     private bool externalPower;
     private ushort selectedKey, selectedIndex;
+    private byte legacyScanMode; // the mode byte of the last B0 (legacy scan): reported in the scan settings (1102, B5 byte 1)
 
     public SimulatedTypeBInstrument(string localName, ulong address, ushort usbVendorId, ushort usbProductId)
     {
-        this.LocalName = localName;
         this.Address = address;
         this.UsbVendorId = usbVendorId;
         this.UsbProductId = usbProductId;
         this.radio = new SimulatedPeripheral(address, localName);
         this.pause = new Timer(_ => this.OnSerialCommand());
     }
-
-    public string LocalName { get; }
 
     public ulong Address { get; }
 
@@ -94,9 +92,6 @@ public sealed class SimulatedTypeBInstrument
 
     public float[] SpectrumM2 { get; set; } = new float[31];
 
-    /// <summary>What B1 and 1101 return; when null, the spectrum of the last legacy scan's mode (2 M0, else M1).</summary>
-    public float[]? LegacySpectrum { get; set; }
-
     /// <summary>Degrees: the first sent in 1/4 degree, the rest in 1/16 degree (1103, B4, C4).</summary>
     public float[] Temperatures { get; set; } = [25, 25];
 
@@ -105,9 +100,6 @@ public sealed class SimulatedTypeBInstrument
 
     /// <summary>The answer to the other commands (A0 over Bluetooth, A1, A2, A6, B7, C7, C8, F0, F1).</summary>
     public byte CommandStatus { get; set; } = 0x01;
-
-    /// <summary>The mode byte of the last B0 (legacy scan): reported in the scan settings (1102, B5 byte 1).</summary>
-    public byte LegacyScanMode { get; private set; }
 
     /// <summary>The tile key received with the last B7 or C7.</summary>
     public string? TileKey { get; private set; }
@@ -151,7 +143,7 @@ public sealed class SimulatedTypeBInstrument
         r.Add(BatteryService, BatteryLevel, () => [this.Battery], notify: true);
         r.Add(Service, ExtPower, () => [(byte)(this.ExternalPower ? 1 : 0)], notify: true);
         r.Add(Service, Uuid("1101"), this.LegacyReading);
-        r.Add(Service, Uuid("1102"), () => [this.LegacyScanMode]);
+        r.Add(Service, Uuid("1102"), () => [this.legacyScanMode]);
         r.Add(Service, Uuid("1103"), this.TemperatureBytes);
         r.Add(Service, Uuid("1104"), () => [this.Flag(0x2204)]);
         r.Add(Service, Uuid("1105"), () => [this.Flag(0x2208)]);
@@ -222,7 +214,7 @@ public sealed class SimulatedTypeBInstrument
                 this.Parameters.AddOrUpdate(key, _ => Batch([], c), (_, old) => Batch(old, c));
                 break;
             case 0xB0:
-                this.LegacyScanMode = c[1];
+                this.legacyScanMode = c[1];
                 return [this.ScanStatus];
             case 0xC0:
                 return [this.ScanStatus];
@@ -233,7 +225,7 @@ public sealed class SimulatedTypeBInstrument
             case 0xB4 or 0xC4:
                 return this.TemperatureBytes();
             case 0xB5:
-                return [this.Flag(0x2201), this.LegacyScanMode, this.Flag(0x2204), this.Flag(0x2208)];
+                return [this.Flag(0x2201), this.legacyScanMode, this.Flag(0x2204), this.Flag(0x2208)];
             case 0xC5:
                 return [this.Flag(0x2201), this.Flag(0x2204), this.Flag(0x2208)];
             case 0xB7 or 0xC7: // field calibration: ASCII tile key
@@ -264,7 +256,8 @@ public sealed class SimulatedTypeBInstrument
 
     private byte Flag(ushort key) => this.Value(key) is { Length: > 0 } value ? value[0] : (byte)0;
 
-    private byte[] LegacyReading() => Floats(this.LegacySpectrum ?? (this.LegacyScanMode == 2 ? this.SpectrumM0 : this.SpectrumM1));
+    // What B1 and 1101 return: the spectrum of the last legacy scan's mode (2 M0, else M1).
+    private byte[] LegacyReading() => Floats(this.legacyScanMode == 2 ? this.SpectrumM0 : this.SpectrumM1);
 
     private byte[] TemperatureBytes() => this.Temperatures.SelectMany((t, i) => BitConverter.GetBytes((short)Math.Round(t * (i == 0 ? 4 : 16)))).ToArray();
 

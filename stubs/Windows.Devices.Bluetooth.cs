@@ -8,7 +8,6 @@ namespace Windows.Devices.Bluetooth
 {
     public enum BluetoothCacheMode
     {
-        Cached = 0,
         Uncached = 1,
     }
 
@@ -95,14 +94,12 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         Success = 0,
         Unreachable = 1,
         ProtocolError = 2,
-        AccessDenied = 3,
     }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
         None = 0,
         Notify = 1,
-        Indicate = 2,
     }
 
     public sealed class GattDeviceServicesResult(GattCommunicationStatus status, IReadOnlyList<GattDeviceService> services)
@@ -211,7 +208,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
 {
     public enum BluetoothLEScanningMode
     {
-        Passive = 0,
         Active = 1,
     }
 
@@ -227,10 +223,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
         public BluetoothLEAdvertisement Advertisement { get; internal init; } = new();
     }
 
-    public sealed class BluetoothLEAdvertisementWatcherStoppedEventArgs
-    {
-    }
-
     /// <summary>While started, every plugged-in simulated peripheral advertises every 100 ms.</summary>
     public sealed class BluetoothLEAdvertisementWatcher
     {
@@ -239,8 +231,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
         public BluetoothLEScanningMode ScanningMode { get; set; }
 
         public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementReceivedEventArgs>? Received;
-
-        public event TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs>? Stopped;
 
         public void Start()
         {
@@ -264,7 +254,6 @@ namespace Windows.Devices.Bluetooth.Advertisement
                     }
                     await Task.Delay(100, running.Token).ContinueWith(_ => { });
                 }
-                this.Stopped?.Invoke(this, new BluetoothLEAdvertisementWatcherStoppedEventArgs());
             });
         }
 

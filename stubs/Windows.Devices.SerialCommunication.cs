@@ -14,15 +14,9 @@ namespace Windows.Devices.Enumeration
         private DeviceInformation(PseudoTerminal port)
         {
             this.Id = port.Id;
-            this.Name = $"USB Serial Device ({port.PortName})";
-            this.Properties = new Dictionary<string, object> { ["System.Devices.InterfaceEnabled"] = true };
         }
 
         public string Id { get; }
-
-        public string Name { get; }
-
-        public IReadOnlyDictionary<string, object> Properties { get; }
 
         /// <summary>The plugged-in devices that match every condition of a selector from SerialDevice.</summary>
         public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter) => AsyncOperation.Run(() =>

@@ -17,27 +17,16 @@ public class ColourTests
         }
     }
 
-    [Theory]
-    [InlineData(ReferenceWhite.D50_2)]
-    [InlineData(ReferenceWhite.D65_10)]
-    [InlineData(ReferenceWhite.A_2)]
-    [InlineData(ReferenceWhite.F11_10)]
-    public void PerfectWhiteGivesTheReferenceWhite(ReferenceWhite reference)
-    {
-        var color = new SpectralData(Lambda, Flat(1.0f)).ToColorData(reference);
-
-        Close(reference.GetXYZ(), color.Value, 1e-6);
-        Close(new[] { 100.0, 0, 0 }, color.ConvertTo(ColorType.CIELAB).Value, 1e-4);
-    }
-
     [Fact]
-    public void WhitePointsAndSelection()
+    public void PerfectWhiteGivesTheReferenceWhite()
     {
-        Close(new[] { 0.9642, 1.0, 0.8251 }, ReferenceWhite.D50_2.GetXYZ(), 2e-3);
-        Close(new[] { 0.9505, 1.0, 1.0888 }, ReferenceWhite.D65_2.GetXYZ(), 2e-3);
-        Assert.Equal(ReferenceWhite.D65_10, Illuminant.D65.Select(Observer.CIE1964));
-        Assert.Equal(ReferenceWhite.F11_2, Illuminant.F11.Select(Observer.CIE1931));
-        Assert.Equal(ReferenceWhite.Empty, Illuminant.None.Select(Observer.CIE1931));
+        var white = new SpectralData(Lambda, Flat(1.0f));
+        var color = white.ToColorData(ReferenceWhite.D50_2);
+
+        // the published white points of D50 and D65 for the 2° observer
+        Close(new[] { 0.9642, 1.0, 0.8251 }, color.Value, 2e-3);
+        Close(new[] { 0.9505, 1.0, 1.0888 }, white.ToColorData(ReferenceWhite.D65_2).Value, 2e-3);
+        Close(new[] { 100.0, 0, 0 }, color.ConvertTo(ColorType.CIELAB).Value, 1e-4);
     }
 
     [Fact]

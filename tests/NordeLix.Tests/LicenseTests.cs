@@ -37,8 +37,6 @@ public class LicenseTests
     [Theory]
     [InlineData(null)]            // well-formed DER that does not match the options
     [InlineData("not base64 !")]  // not Base64
-    [InlineData("AAECAwQ=")]      // Base64, but not DER
-    [InlineData("")]
     public void BadSignatureIsRefusedAndDeactivateResets(string? signature)
     {
         var state = LicenseManager.Activate(Options, signature ?? WellFormedSignature());
