@@ -378,7 +378,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
             return null;
         }
 
-        DataReader reader = DataReader.FromBuffer(result.Value);
+        using DataReader reader = DataReader.FromBuffer(result.Value);
         byte[] bytes = new byte[reader.UnconsumedBufferLength];
         reader.ReadBytes(bytes);
         return bytes;
@@ -414,8 +414,8 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
 
     protected void OnExtPowerStateChanged(bool newState)
     {
-        this.InternalExtPowerStateChanged?.Invoke(this, new ExtPowerStateEventArgs(newState));
         this._ExtPowerState = newState;
+        this.InternalExtPowerStateChanged?.Invoke(this, new ExtPowerStateEventArgs(newState));
     }
 
     [RequiresUnreferencedCode("Bluetooth throughput may be limited. Refer to the Contoso Universal SDK documentation for a suggested workaround.")]

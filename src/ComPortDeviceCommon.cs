@@ -250,10 +250,15 @@ namespace NordeLix
 
             Debug.WriteLine($"{LOG_PREFIX} Tx: {BitConverter.ToString(txBytes)}"); // log the tx bytes for debug purposes
 
+            // The state turns BusyDataTransfer at once, in one step with the Idle check, so a
+            // second concurrent call sees non-Idle and returns false.
+            if (Interlocked.CompareExchange(ref _State, DeviceState.BusyDataTransfer, DeviceState.Idle) != DeviceState.Idle)
+            {
+                return false;
+            }
+
             return await Task.Run(() =>
                 {
-                    // The state turns BusyDataTransfer during the write, so a second concurrent
-                    // call sees non-Idle and returns false.
                     SetState(DeviceState.BusyDataTransfer);
                     try
                     {
@@ -264,10 +269,9 @@ namespace NordeLix
                     }
                     catch (TimeoutException)
                     {
-                        // A write timeout keeps the port open. The state returns to what the
-                        // caller asked for, and ErrorTimeout is reported.
-                        var nextState = clearBusy ? DeviceState.Idle : DeviceState.BusyRunningCommand;
-                        SetState(nextState, DeviceStatus.ErrorTimeout);
+                        // A write timeout keeps the port open. The state returns to Idle, as
+                        // nothing was sent to wait for, and ErrorTimeout is reported.
+                        SetState(DeviceState.Idle, DeviceStatus.ErrorTimeout);
                         return false;
                     }
                     catch (Exception)
@@ -324,28 +328,38 @@ namespace NordeLix
                     var data = new byte[bytesAvailable];
 
                     Debug.WriteLine($"{LOG_PREFIX}Reading {bytesAvailable} bytes...");
+                    var readCount = 0;
                     try
                     {
-                        Port.Read(data, 0, bytesAvailable);
+                        readCount = Port.Read(data, 0, bytesAvailable);
                     }
                     catch (Exception e)
                     {
                         Debug.WriteLine($"{LOG_PREFIX}Exception reading serial data: {e}");
                     }
-                    Debug.WriteLine($"{LOG_PREFIX}Rx: {BitConverter.ToString(data)}");
-                    // This runs even if Read threw, so the buffer gets the full array length
-                    // whatever Read actually filled.
-                    mergedBytes.AddRange(data);
-                    Debug.WriteLine($"{LOG_PREFIX}Created merged buffer with {mergedBytes.Count} bytes total...");
-
-
-                    // Completion needs an exact match. A burst that skips past the requested count
-                    // never matches, so the wait ends only when the timer fires, with ErrorTimeout
-                    // if the length was known.
-                    if (mergedBytes.Count == requestedReadCount)
+                    Debug.WriteLine($"{LOG_PREFIX}Rx: {BitConverter.ToString(data, 0, readCount)}");
+                    // Only the bytes Read actually filled are kept; a Read that threw adds none.
+                    // The lock keeps the timer thread from reading the list meanwhile.
+                    lock (mergedBytes)
                     {
-                        Debug.WriteLine($"{LOG_PREFIX}Merged buffer has {mergedBytes.Count} bytes already, complete...");
-                        StopWaiting(DeviceStatus.Success);
+                        mergedBytes.AddRange(data.Take(readCount));
+                        Debug.WriteLine($"{LOG_PREFIX}Created merged buffer with {mergedBytes.Count} bytes total...");
+
+
+                        // Completion needs an exact match. A burst that skips past the requested count
+                        // never matches, so the wait ends only when the timer fires, with ErrorTimeout
+                        // if the length was known.
+                        if (mergedBytes.Count == requestedReadCount)
+                        {
+                            Debug.WriteLine($"{LOG_PREFIX}Merged buffer has {mergedBytes.Count} bytes already, complete...");
+                            StopWaiting(DeviceStatus.Success);
+                        }
+                        else if (knownResponseLength == null && !completionSource.Task.IsCompleted)
+                        {
+                            // The end-of-reply gap counts from the last bytes received.
+                            timer.Stop();
+                            timer.Start();
+                        }
                     }
                 }
             }
@@ -356,16 +370,19 @@ namespace NordeLix
 
                 // If we did not have to know the response length ahead of time, just assume what we
                 // have is complete unless we got zero bytes.  In that case its a timeout error.
-                if (knownResponseLength == null)
+                lock (mergedBytes)
                 {
-                    if (mergedBytes.Count > 0)
+                    if (knownResponseLength == null)
                     {
-                        Debug.WriteLine($"{LOG_PREFIX}Did not know response length, but got something.");
-                        status = DeviceStatus.Success;
+                        if (mergedBytes.Count > 0)
+                        {
+                            Debug.WriteLine($"{LOG_PREFIX}Did not know response length, but got something.");
+                            status = DeviceStatus.Success;
+                        }
                     }
-                }
 
-                StopWaiting(status);
+                    StopWaiting(status);
+                }
             }
 
             // Handlers are attached before the write so bytes arriving right after Port.Write are
@@ -378,7 +395,8 @@ namespace NordeLix
 
             // clearBusy false leaves the state BusyRunningCommand after the write, so no other
             // WriteBufferAsync call (which needs Idle) can interleave until this reply completes.
-            if (await WriteBufferAsync(txBytes, clearBusy: false)) // NOTE: clearBusy is false
+            var written = await WriteBufferAsync(txBytes, clearBusy: false); // NOTE: clearBusy is false
+            if (written)
             {
                 timer.Start();
             }
@@ -390,16 +408,21 @@ namespace NordeLix
 
             var status = await completionSource.Task;
 
-            // This sets Idle, even after a failure, so the next command can be sent, unless the
-            // write disconnected. It also reports the final status through InternalStateChanged.
-            if (State != DeviceState.Disconnected)
+            // After this call's own write, this sets Idle, even after a failed reply, so the next
+            // command can be sent, unless the device disconnected meanwhile. It also reports the
+            // final status through InternalStateChanged. A write that was refused or failed left
+            // the state to its owner or to WriteBufferAsync.
+            if (written && State != DeviceState.Disconnected)
             {
                 SetState(DeviceState.Idle, status);
             }
 
             // Any non-success status returns an empty array, so partial data is dropped and
             // callers cannot tell a timeout from an empty reply by the bytes alone.
-            return status == DeviceStatus.Success ? mergedBytes.ToArray() : Array.Empty<byte>();
+            lock (mergedBytes)
+            {
+                return status == DeviceStatus.Success ? mergedBytes.ToArray() : Array.Empty<byte>();
+            }
         }
     }
 }

@@ -242,8 +242,11 @@ namespace NordeLix
 			if (!await retTask)
 			{
 				// The write failed but the port may still be open, so the state returns to Idle
-				// rather than Disconnected to allow a retry.
-				SetState(DeviceState.Idle, DeviceStatus.ErrorInternal);
+				// to allow a retry, unless the failed write already disconnected the device.
+				if (State != DeviceState.Disconnected)
+				{
+					SetState(DeviceState.Idle, DeviceStatus.ErrorInternal);
+				}
 				dataReader.Dispose();
 				return Array.Empty<byte>();
 			}

@@ -316,14 +316,13 @@ namespace NordeLix
                     case DeviceType.Mini2:
                     case DeviceType.Pro2:
                     case DeviceType.QC:
-                        // Any firmware below major 4 is legacy. Note that from major 4 upward, a
-                        // minor of 1 or less is also legacy on every major, so for example 5.1
-                        // counts as legacy.
+                        // Any firmware below 4.2 is legacy: below major 4, or 4.0 and 4.1. From
+                        // major 5 upward every minor is current, so for example 5.1 is not legacy.
                         if (FirmwareVersion.Major < 4)
                         {
                             return true;
                         }
-                        else if (FirmwareVersion.Minor <= 1)
+                        else if (FirmwareVersion.Major == 4 && FirmwareVersion.Minor <= 1)
                         {
                             return true;
                         }

@@ -24,8 +24,8 @@ namespace NordeLix
 		}
 
 		/// <summary>
-		/// Returns fallback when the operation does not finish within timeout or the wait throws;
-		/// the token cancels the operation itself only when isCancellable is true.
+		/// Returns fallback when the operation does not finish within timeout, is cancelled or
+		/// fails; the token cancels the operation itself only when isCancellable is true.
 		/// </summary>
 		internal static async Task<T> AsyncOperationWithTimeout<T>(
 			IAsyncOperation<T> operation,
@@ -54,9 +54,9 @@ namespace NordeLix
 			{
 				winner = null;
 			}
-			// The dummy delay task winning, or an exception, both yield fallback; Result is read
-			// only once the real task has completed.
-			if ((winner is null) || (winner != task))
+			// The dummy delay task winning, an exception, or the real task ending cancelled or
+			// faulted all yield fallback; Result is read only once the real task has succeeded.
+			if ((winner is null) || (winner != task) || !task.IsCompletedSuccessfully)
 			{
 				return fallback;
 			}
@@ -65,8 +65,8 @@ namespace NordeLix
 		}
 
 		/// <summary>
-		/// One shared token and one deadline cover all operations, so any late operation makes the
-		/// whole call return fallback, discarding results that did finish.
+		/// One shared token and one deadline cover all operations, so any late or failed operation
+		/// makes the whole call return fallback, discarding results that did finish.
 		/// </summary>
 		internal static async Task<T[]> AsyncOperationsWithTimeout<T>(
 			List<IAsyncOperation<T>> operations,
@@ -92,7 +92,7 @@ namespace NordeLix
 			{
 				winner = null;
 			}
-			if ((winner is null) || (winner != aggregate))
+			if ((winner is null) || (winner != aggregate) || !aggregate.IsCompletedSuccessfully)
 			{
 				return fallback;
 			}

@@ -1,5 +1,7 @@
 using NordeLix;
 using NordeLix.Driver;
+using Stubs.Simulation;
+using Windows.Devices.Bluetooth;
 using static NordeLix.Tests.BehindTheCheck;
 
 namespace NordeLix.Tests;
@@ -81,6 +83,7 @@ public class TypeATests
     {
         var sim = PlugTypeA(DeviceType.Pro2);
         sim.FieldTemperature = 3400;
+        sim.FirmwareVersion = "F5.0.0"; // newer than 4.2, so not legacy: both slots are read
         var device = new UsbDeviceTypeA(sim.PortName!, DeviceType.Pro2);
         await ConnectAsync(device);
         var pro2 = Attach(new Pro2(device), device);
@@ -103,6 +106,27 @@ public class TypeATests
         finally
         {
             sim.Unplug();
+        }
+    }
+
+    [Fact]
+    public async Task CharacteristicReadsThatFailGiveNull()
+    {
+        Guid service = new("bebc4000-c4ba-e4a6-4422-dbb176d3a537"), refused = new("bebc400e-c4ba-e4a6-4422-dbb176d3a537"), failing = new("bebc401a-c4ba-e4a6-4422-dbb176d3a537");
+        var peripheral = new SimulatedPeripheral(NewAddress(), "Mini");
+        peripheral.Add(service, refused, write: _ => { });
+        peripheral.Add(service, failing, read: () => throw new IOException("link lost"));
+        peripheral.Plug();
+        var device = new BluetoothDeviceTypeA(peripheral.Address, DeviceType.Mini);
+        try
+        {
+            Assert.Equal(DeviceStatus.Success, await BaseConnectAsync<BluetoothDeviceCommon>(device));
+            Assert.Null(await CallAsync<byte[]?>(device, "ReadCharacteristicValueAsync", refused, BluetoothCacheMode.Uncached));
+            Assert.Null(await CallAsync<byte[]?>(device, "ReadCharacteristicValueAsync", failing, BluetoothCacheMode.Uncached));
+        }
+        finally
+        {
+            peripheral.Unplug();
         }
     }
 

@@ -107,6 +107,14 @@ public class TypeBTests
             await ConnectAsync(device);
             var mini = await ReadSettingsAsync(Attach(new Mini3(device), device));
             Assert.Equal("0102030405060708AB", mini.SerialNumber);
+            var statuses = new List<DeviceStatus>();
+            device.InternalStateChanged += (_, args) => statuses.Add(args.Status);
+            var first = device.GetParameterAsync(IDeviceTypeBConst.PARAMETER_NOTE);
+            var second = device.GetParameterAsync(IDeviceTypeBConst.PARAMETER_FIRMWARE);
+            Assert.Equal("lab 4", (await first).StringValue);
+            Assert.Null(await second); // refused while the first is under way, which it leaves alone
+            Assert.All(statuses, status => Assert.Equal(DeviceStatus.Success, status));
+            Assert.Equal(DeviceState.Idle, device.State);
             result = await mini.MeasureAsync(ScanMode.M2);
             Assert.Equal(CommandStatus.Success, result.Status);
             AssertSpectrum(mini3.SpectrumM2, result.Measurements[ScanMode.M2], ScanMode.M2);
