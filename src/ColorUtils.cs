@@ -106,7 +106,7 @@ public static class ColorUtils
     }
 
     // Same but for 4D
-    private static int I4DTo1D(int c, int y, int m, int k, int cm, int mm, int ym, int km)
+    private static int I4DTo1D(int c, int m, int y, int k, int cm, int mm, int ym, int km)
     {
         // Flattens grid coordinates with k varying fastest.
         return k + (y * cm) + (m * cm * ym) + (c * cm * mm * ym);

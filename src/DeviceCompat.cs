@@ -511,7 +511,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Send command
-        var lResult = await this._Driver!.LedTestAsync() ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.LedTestAsync()) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -631,7 +631,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Invalidate
-        var lResult = await this._Driver!.InvalidateFieldCalibrationAsync() ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.InvalidateFieldCalibrationAsync()) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -665,7 +665,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Update the setting
-        var lResult = await this._Driver!.SetFieldCalibrationEnabledAsync(enabled) ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.SetFieldCalibrationEnabledAsync(enabled)) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -695,7 +695,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Update the setting
-        var lResult = await this._Driver!.SetTemperatureCompensationEnabledAsync(enabled) ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.SetTemperatureCompensationEnabledAsync(enabled)) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -725,7 +725,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Update the setting
-        var lResult = await this._Driver!.SetHapticFeedbackEnabledAsync(enabled) ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.SetHapticFeedbackEnabledAsync(enabled)) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -755,7 +755,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
         // Update the setting
-        var lResult = await this._Driver!.SetRgbFeedbackEnabledAsync(enabled) ?? new DeviceResult(CommandStatus.ErrorInternal);
+        var lResult = (this._Driver == null ? null : await this._Driver.SetRgbFeedbackEnabledAsync(enabled)) ?? new DeviceResult(CommandStatus.ErrorInternal);
 
 
         // Update the current state
@@ -774,7 +774,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
 
 
     // Conform to interface for sorting based on rssi
-    public int CompareTo(object? other) => this.Rssi - (other as IDeviceCompat)!.Rssi;
+    public int CompareTo(object? other) => this.Rssi.CompareTo((other as IDeviceCompat)!.Rssi);
 
 
 }

@@ -105,11 +105,11 @@ namespace NordeLix.Driver
             if (!PowerState)
                 return new DeviceResult(CommandStatus.ErrorLowPower);
 
-            await (Device?.SetLedAsync(byte.MaxValue));
+            bool on = await (Device?.SetLedAsync(byte.MaxValue));
             await Task.Delay(500);
-            await (Device?.SetLedAsync(byte.MinValue));
+            bool off = await (Device?.SetLedAsync(byte.MinValue));
 
-            return new DeviceResult(CommandStatus.Success);
+            return new DeviceResult(on && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
         }
         #endregion
 

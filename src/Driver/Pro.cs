@@ -136,11 +136,11 @@ namespace NordeLix.Driver
 
             // The LED is driven fully on for half a second and then switched off, so it is never
             // left on after the test.
-            await Device?.SetLedAsync(255);
+            bool on = await Device?.SetLedAsync(255);
             await Task.Delay(500);
-            await Device?.SetLedAsync(0);
+            bool off = await Device?.SetLedAsync(0);
 
-            return new DeviceResult(CommandStatus.Success);
+            return new DeviceResult(on && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
         }
 
         public override IEnumerable<ScanMode> SupportedModes

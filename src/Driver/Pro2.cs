@@ -259,13 +259,13 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorLowPower);
             }
 
-            await Device?.SetLedAsync(255);
+            bool first = await Device?.SetLedAsync(255);
             await Task.Delay(250);
-            await Device?.SetLedAsync(254);
+            bool second = await Device?.SetLedAsync(254);
             await Task.Delay(250);
-            await Device?.SetLedAsync(0);
+            bool off = await Device?.SetLedAsync(0);
 
-            return new DeviceResult(CommandStatus.Success);
+            return new DeviceResult(first && second && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
         }
 
         public override IEnumerable<ScanMode> SupportedModes

@@ -290,17 +290,17 @@ namespace NordeLix.Driver
                 return new(CommandStatus.ErrorLowPower, null);
             }
 
-            // LED results are ignored here. This only flashes both LED levels for a quarter second
-            // each, then turns the LED off.
-            await (Device?.SetLedAsync(255) ?? Task.FromResult(false));
+            // This flashes both LED levels for a quarter second each, then turns the LED off. A
+            // switch the device refuses makes the test fail.
+            bool first = await (Device?.SetLedAsync(255) ?? Task.FromResult(false));
             await Task.Delay(250);
 
-            await (Device?.SetLedAsync(254) ?? Task.FromResult(false));
+            bool second = await (Device?.SetLedAsync(254) ?? Task.FromResult(false));
             await Task.Delay(250);
 
-            await (Device?.SetLedAsync(0) ?? Task.FromResult(false));
+            bool off = await (Device?.SetLedAsync(0) ?? Task.FromResult(false));
 
-            return new(CommandStatus.Success, null);
+            return new(first && second && off ? CommandStatus.Success : CommandStatus.ErrorInternal, null);
         }
 
         public override IEnumerable<ScanMode> SupportedModes => new List<ScanMode> { ScanMode.M2 };
@@ -470,9 +470,9 @@ namespace NordeLix.Driver
             // The tile's stored counts are compensated from the tile's own scan temperature to the
             // device factory temperature, so both sides refer to the same temperature.
             var sCoeff = tile.GetRawPair().ApplyTemperatureCompensation(tile.scanTemp, temps.Item2, tCoeff);
-            // This assignment replaces temps with the tile temperature. The record fields written
-            // below read from this new value.
-            var scanData = CalibrateData(1, tile.GetRawPair(), false, CalibrationRecord.Default(), true, temps = new(tile.scanTemp, temps.Item2), tCoeff, cCoeff);
+            // The tile is calibrated at its own scan temperature. temps keeps the device's, which
+            // the record fields written below store.
+            var scanData = CalibrateData(1, tile.GetRawPair(), false, CalibrationRecord.Default(), true, new(tile.scanTemp, temps.Item2), tCoeff, cCoeff);
 
             // Every supported reference must stay within FieldCalibrationMaxDelta (CIEDE2000).
             // TileDelta holds the delta of the last reference checked. A NaN delta compares false

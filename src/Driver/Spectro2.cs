@@ -534,22 +534,22 @@ namespace NordeLix.Driver
 
             double tileDelta = double.PositiveInfinity;
             if (bypassRet.Measurements != null && appliedRet.Measurements != null &&
-                bypassRet.Measurements[ScanMode.M1].ToColorData(ReferenceWhite.D50_2, ColorType.CIELAB) is IColorData bypassedData &&
-                appliedRet.Measurements[ScanMode.M1].ToColorData(ReferenceWhite.D50_2, ColorType.CIELAB) is IColorData appliedData)
+                bypassRet.Measurements.TryGetValue(ScanMode.M1, out var bypassed) && bypassed.ToColorData(ReferenceWhite.D50_2, ColorType.CIELAB) is IColorData bypassedData &&
+                appliedRet.Measurements.TryGetValue(ScanMode.M1, out var applied) && applied.ToColorData(ReferenceWhite.D50_2, ColorType.CIELAB) is IColorData appliedData)
             {
                 tileDelta = appliedData.CompareTo(bypassedData, ColorDifferenceType.CIE2000);
             }
 
             // Only the bypassed measurement is returned to the caller, so the computed delta is
             // attached to that measurement.
-            if (bypassRet?.Measurements?[ScanMode.M1] is MeasurementData.Spectro2 measurement)
+            if (bypassRet?.Measurements?.TryGetValue(ScanMode.M1, out var bypassedM1) == true && bypassedM1 is MeasurementData.Spectro2 measurement)
             {
                 measurement.TileDelta = tileDelta;
             }
 
             // The tile passes only when the CIEDE2000 difference stays within
-            // FieldCalibrationMaxDelta. If either measurement could not be converted, tileDelta
-            // stays at positive infinity, so the result is always ErrorScanDelta.
+            // FieldCalibrationMaxDelta. If either measurement is missing or could not be converted,
+            // tileDelta stays at positive infinity, so the result is always ErrorScanDelta.
             CommandStatus scanStatus = tileDelta > FieldCalibrationMaxDelta ? CommandStatus.ErrorScanDelta : CommandStatus.Success;
             await OnFieldCalibrationExitAsync(scanStatus, rgbEnabled, hapticEnabled);
             return new DeviceResult(scanStatus, bypassRet.Measurements);

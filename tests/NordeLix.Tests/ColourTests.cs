@@ -125,6 +125,11 @@ public class ColourTests
         Close(new[] { 0.0, 0, 0, 0 }, ColorUtils.XyzToCmyk(d50, d50, true), 0.01);
         Close(d50, ColorUtils.CmykToXyz(new[] { 0.0, 0, 0, 0 }, d50, true), 1e-3);
 
+        // each ink alone gives its own hue: magenta a* > 0 and b* < 0, yellow b* > 0
+        var magenta = ColorUtils.XyzToLab(ColorUtils.CmykToXyz(new[] { 0.0, 1, 0, 0 }, d50, false), d50);
+        var yellow = ColorUtils.XyzToLab(ColorUtils.CmykToXyz(new[] { 0.0, 0, 1, 0 }, d50, false), d50);
+        Assert.True(magenta[1] > 50 && magenta[2] < 0 && yellow[2] > 50, $"magenta {string.Join(", ", magenta)}, yellow {string.Join(", ", yellow)}");
+
         var xyz = ColorUtils.LabToXyz(new[] { 55.0, 20.0, -15.0 }, d50);
         var back = ColorUtils.CmykToXyz(ColorUtils.XyzToCmyk(xyz, d50, false), d50, false);
         Assert.True(ColorUtils.DeltaE00(ColorUtils.XyzToLab(xyz, d50), ColorUtils.XyzToLab(back, d50)) < 3);

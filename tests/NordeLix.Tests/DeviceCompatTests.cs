@@ -36,8 +36,10 @@ public class DeviceCompatTests
         var weak = new DeviceCompat(1UL, DeviceType.Mini, -80);
         var strong = new DeviceCompat(2UL, DeviceType.Spectro2, -40);
         var usb = new DeviceCompat("/dev/null", DeviceType.QC);
+        var unknown = new DeviceCompat(3UL, DeviceType.Mini); // no reading: int.MinValue
 
         Assert.Equal(new[] { weak, strong, usb }, new[] { usb, strong, weak }.Order());
+        Assert.Equal(new[] { unknown, usb }, new[] { usb, unknown }.Order());
         Assert.Equal("00:00:00:00:00:02", strong.Id);
         Assert.Equal(InterfaceType.UsbCdc, usb.InterfaceType);
     }

@@ -130,8 +130,8 @@ public class TypeATests
         }
     }
 
-    private static string Tile(string serial, ushort[] d50, ushort[] d65) =>
-        $"{{\"serial\":\"{serial}\",\"scanTemp\":2900,\"xD50\":{d50[1]},\"yD50\":{d50[3]},\"zD50\":{d50[2]},\"xD65\":{d65[1]},\"yD65\":{d65[3]},\"zD65\":{d65[2]}}}";
+    private static string Tile(string serial, ushort[] d50, ushort[] d65, int scanTemp = 2900) =>
+        $"{{\"serial\":\"{serial}\",\"scanTemp\":{scanTemp},\"xD50\":{d50[1]},\"yD50\":{d50[3]},\"zD50\":{d50[2]},\"xD65\":{d65[1]},\"yD65\":{d65[3]},\"zD65\":{d65[2]}}}";
 
     [Fact]
     public async Task QcFieldCalibrationIsStored()
@@ -158,6 +158,10 @@ public class TypeATests
 
             Assert.Equal(CommandStatus.Success, (await qc.InvalidateFieldCalibrationAsync()).Status);
             Assert.True(qc.FieldCalibrationDue);
+
+            // a tile scanned warmer: the record keeps the device's temperature, not the tile's
+            Assert.Equal(CommandStatus.Success, (await qc.RunFieldCalibrationAsync(Tile(qc.SerialNumber, sim.LedReading, sim.LedReading6500K!, 3000))).Status);
+            Assert.Equal(2900, QC.CalibrationRecord.LoadForDevice(device).ScanTemp);
         }
         finally
         {

@@ -152,6 +152,10 @@ public class TypeBTests
             Assert.Equal(CommandStatus.Success, (await spectro2.InvalidateFieldCalibrationAsync()).Status);
             Assert.Equal(new byte[8], spectro2Sim.Parameters[0x2002]);
             Assert.Equal(DateTime.UnixEpoch, spectro2.ReferenceDate);
+            var feedback = (spectro2.HapticFeedbackEnabled, spectro2.RgbFeedbackEnabled);
+            spectro2Sim.SpectrumM1 = []; // the tile scans succeed but bring no M1 data
+            Assert.Equal(CommandStatus.ErrorScanDelta, (await spectro2.RunFieldCalibrationAsync("708AB")).Status);
+            Assert.Equal(feedback, (spectro2.HapticFeedbackEnabled, spectro2.RgbFeedbackEnabled));
 
             var usb = new UsbDeviceTypeB(mini3Sim.PortName!, DeviceType.Mini3);
             await ConnectAsync(usb);
