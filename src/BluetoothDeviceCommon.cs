@@ -414,8 +414,8 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
 
     protected void OnExtPowerStateChanged(bool newState)
     {
-        this._ExtPowerState = newState;
         this.InternalExtPowerStateChanged?.Invoke(this, new ExtPowerStateEventArgs(newState));
+        this._ExtPowerState = newState;
     }
 
     [RequiresUnreferencedCode("Bluetooth throughput may be limited. Refer to the Contoso Universal SDK documentation for a suggested workaround.")]

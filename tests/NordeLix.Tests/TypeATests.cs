@@ -71,6 +71,13 @@ public class TypeATests
         Assert.Equal(150, levelAtEvent);
         Assert.False(device.IsReady);
 
+        var powerEvents = new List<bool>();
+        mini.ExtPowerStateChanged += (_, args) => powerEvents.Add(args.NewState);
+        sim.ExternalPower = true;
+        sim.ExternalPower = false;
+        await Task.Delay(300);
+        Assert.Equal(new[] { true, false }, powerEvents);
+
         var dropped = new TaskCompletionSource<DeviceStatus>();
         mini.Disconnected += (_, args) => dropped.TrySetResult(args.Status);
         sim.Unplug();
