@@ -18,8 +18,7 @@ public sealed class SimulatedTypeBInstrument
     private readonly List<byte> command = [];
     private readonly Timer pause;
     private PseudoTerminal? port;
-    private byte battery = 100;
-    private bool externalPower;
+    private const byte Battery = 100;
     private ushort selectedKey, selectedIndex;
     private byte legacyScanMode; // the mode byte of the last B0 (legacy scan): reported in the scan settings (1102, B5 byte 1)
 
@@ -47,26 +46,12 @@ public sealed class SimulatedTypeBInstrument
     /// <summary>"F2.0.0"-style text: 2a26-2a28 and parameters 0xC003, 0xC002, 0xC004. Over USB a Spectro2 below F2 is legacy.</summary>
     public string FirmwareVersion { get; set; } = "F2.0.0";
 
-    public string HardwareVersion { get; set; } = "H1.0.0";
+    private const string HardwareVersion = "H1.0.0";
 
-    public string SoftwareVersion { get; set; } = "S1.0.0";
+    private const string SoftwareVersion = "S1.0.0";
 
     /// <summary>Legacy firmware has no M0/M1/M2 spectrum characteristics (1106-1108), which is how Bluetooth tells it. Read at the first Plug().</summary>
     public bool LegacyFirmware { get; set; }
-
-    /// <summary>The battery byte (2a19); setting it notifies.</summary>
-    public byte Battery
-    {
-        get => this.battery;
-        set => this.radio.Notify(BatteryLevel, [this.battery = value]);
-    }
-
-    /// <summary>Setting it notifies (1001).</summary>
-    public bool ExternalPower
-    {
-        get => this.externalPower;
-        set => this.radio.Notify(ExtPower, [(byte)((this.externalPower = value) ? 1 : 0)]);
-    }
 
     /// <summary>
     /// Raw values by key, as set by the caller, A1 (set) or A6 (batch: 16 bytes written at offset * 16). Defaults cover
@@ -99,7 +84,7 @@ public sealed class SimulatedTypeBInstrument
     public byte ScanStatus { get; set; } = 0x01;
 
     /// <summary>The answer to the other commands (A0 over Bluetooth, A1, A2, A6, B7, C7, C8, F0, F1).</summary>
-    public byte CommandStatus { get; set; } = 0x01;
+    private const byte CommandStatus = 0x01;
 
     /// <summary>The tile key received with the last B7 or C7.</summary>
     public string? TileKey { get; private set; }
@@ -138,10 +123,10 @@ public sealed class SimulatedTypeBInstrument
         var r = this.radio;
         r.Add(DeviceInformation, Gatt("2a25"), () => Text(this.SerialNumber));
         r.Add(DeviceInformation, Gatt("2a26"), () => Text(this.FirmwareVersion));
-        r.Add(DeviceInformation, Gatt("2a27"), () => Text(this.HardwareVersion));
-        r.Add(DeviceInformation, Gatt("2a28"), () => Text(this.SoftwareVersion));
-        r.Add(BatteryService, BatteryLevel, () => [this.Battery], notify: true);
-        r.Add(Service, ExtPower, () => [(byte)(this.ExternalPower ? 1 : 0)], notify: true);
+        r.Add(DeviceInformation, Gatt("2a27"), () => Text(HardwareVersion));
+        r.Add(DeviceInformation, Gatt("2a28"), () => Text(SoftwareVersion));
+        r.Add(BatteryService, BatteryLevel, () => [Battery], notify: true);
+        r.Add(Service, ExtPower, () => [0], notify: true); // no external power
         r.Add(Service, Uuid("1101"), this.LegacyReading);
         r.Add(Service, Uuid("1102"), () => [this.legacyScanMode]);
         r.Add(Service, Uuid("1103"), this.TemperatureBytes);
@@ -206,7 +191,7 @@ public sealed class SimulatedTypeBInstrument
                     return value;
                 }
                 (this.selectedKey, this.selectedIndex) = (key, c.Length > 4 ? BitConverter.ToUInt16(c, 3) : (ushort)0);
-                return [value == null ? (byte)0 : this.CommandStatus];
+                return [value == null ? (byte)0 : CommandStatus];
             case 0xA1: // set parameter: key index value
                 this.Parameters[key] = c[5..];
                 break;
@@ -240,7 +225,7 @@ public sealed class SimulatedTypeBInstrument
             default:
                 return null;
         }
-        return [this.CommandStatus];
+        return [CommandStatus];
     }
 
     private byte[]? Value(ushort key) => this.Parameters.TryGetValue(key, out var value) ? value : key switch
@@ -248,9 +233,9 @@ public sealed class SimulatedTypeBInstrument
         0x2102 => Fixed(Text(this.SerialNumber)),
         0x2103 => Fixed(Text(this.Note)),
         0x2104 when this.SerialNumber.Length == 18 && this.SerialNumber.All(char.IsAsciiHexDigit) => Convert.FromHexString(this.SerialNumber),
-        0xC002 => Text(this.HardwareVersion),
+        0xC002 => Text(HardwareVersion),
         0xC003 => Text(this.FirmwareVersion),
-        0xC004 => Text(this.SoftwareVersion),
+        0xC004 => Text(SoftwareVersion),
         _ => null,
     };
 

@@ -75,7 +75,7 @@ namespace Windows.Storage.Streams
 
     public sealed class DataReader : IDisposable
     {
-        private readonly byte[] bytes = [];
+        private readonly byte[] bytes;
         private int position;
 
         private DataReader(byte[] bytes) => this.bytes = bytes;
