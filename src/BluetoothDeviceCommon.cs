@@ -103,7 +103,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
 
     // battery state
     public event EventHandler<BatteryStateEventArgs>? InternalBatteryStateChanged;
-    private ConcurrentCircularBuffer<int> _BatteryQueue = new ConcurrentCircularBuffer<int>(10);
+    private ConcurrentCircularBuffer<int> _BatteryQueue = new ConcurrentCircularBuffer<int>(IDeviceConst.BatteryQueueSize);
     public ConcurrentCircularBuffer<int> BatteryQueue => _BatteryQueue;
     public int? BatteryLevel { get { return _BatteryQueue.TryPeek(out int value) ? value : null; } }
 
@@ -275,7 +275,7 @@ internal class BluetoothDeviceCommon : IDeviceCommon, IInternalDeviceStateEvents
 
     private void Disconnect(DeviceStatus status = DeviceStatus.Success, bool delayDisposal = false)
     {
-        this._BatteryQueue = new ConcurrentCircularBuffer<int>(10);
+        this._BatteryQueue = new ConcurrentCircularBuffer<int>(IDeviceConst.BatteryQueueSize);
 
         if (NativeDevice != null)
         {

@@ -35,13 +35,13 @@ namespace NordeLix
             coeff = null;
             switch (slot)
             {
-                case 0:
+                case IDeviceTypeAConst.COEFF_SLOT_D50_2:
                     if (_XC0 != null && _YC0 != null && _ZC0 != null)
                     {
                         coeff = new CalibrationCoefficients(_XC0, _YC0, _ZC0);
                     }
                     break;
-                case 1:
+                case IDeviceTypeAConst.COEFF_SLOT_D65_10:
                     if (_XC1 != null && _YC1 != null && _ZC1 != null)
                     {
                         coeff = new CalibrationCoefficients(_XC1, _YC1, _ZC1);

@@ -68,7 +68,7 @@ namespace NordeLix
             }
             // This parameter value is kept as _Note. The connection is dropped if it cannot be
             // read.
-            var noteParam = await IDeviceTypeBConst.GetParameterAsync(this, 8451);
+            var noteParam = await IDeviceTypeBConst.GetParameterAsync(this, PARAMETER_NOTE);
             if (noteParam == null)
             {
                 Disconnect(DeviceStatus.ErrorInternal);
@@ -103,7 +103,7 @@ namespace NordeLix
             if (param == null) { return null; }
 
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(160);
+            dataWriter.WriteByte(START_GET_PARAMETER);
             dataWriter.WriteBytes(DataUtils.AsByteArray(param.Key));
             if (param.Index.HasValue)
             {
@@ -125,7 +125,7 @@ namespace NordeLix
             if (param == null) { return null; }
 
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(161);
+            dataWriter.WriteByte(START_SET_PARAMETER);
             dataWriter.WriteBytes(DataUtils.AsByteArray(param.Key));
             ushort index = param.Index ?? 0;
             dataWriter.WriteBytes(DataUtils.AsByteArray(index));
@@ -143,7 +143,7 @@ namespace NordeLix
         public async Task<bool?> SyncFlashAsync(ushort? key = null)
         {
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(162);
+            dataWriter.WriteByte(START_SYNC_FLASH);
             if (key.HasValue)
             {
                 dataWriter.WriteBytes(DataUtils.AsByteArray((ushort)key));
@@ -161,12 +161,11 @@ namespace NordeLix
         public async Task<bool?> FeedbackTestAsync(DeviceTypeBFeedbackEvent feedbackId)
         {
             var dataWriter = new DataWriter();
-            dataWriter.WriteBytes(new byte[] { 241, (byte)feedbackId });
-            bool commandWritten = await WriteCommandAsync(dataWriter.DetachBuffer());
-            return commandWritten;
+            dataWriter.WriteBytes(new byte[] { START_FB_TEST, (byte)feedbackId });
+            return await WriteCommandAsync(dataWriter.DetachBuffer());
         }
 
-#region Location B
+#region Legacy firmware
 
         /// <summary>
         /// The scan result is reported on the scan-status characteristic, not on the general
@@ -175,7 +174,7 @@ namespace NordeLix
         public async Task<byte?> StartScanLegacyAsync(ScanModeLegacy mode = ScanModeLegacy.DEVICE_DEFAULT)
         {
             var dataWriter = new DataWriter();
-            dataWriter.WriteBytes(new byte[] { 176, (byte)mode });
+            dataWriter.WriteBytes(new byte[] { START_SCAN, (byte)mode });
             return await RunCommandAsync(dataWriter.DetachBuffer(), new Guid("72d511fe-b0da-4368-952f-dd2a64db5b61"));
         }
 
@@ -245,7 +244,7 @@ namespace NordeLix
                 {
                     // The first value is scaled by 1/4 and the rest by 1/16. For example, a raw
                     // 100 gives 25.0 as the first value and 6.25 for later values.
-                    float multiplier = (i == 0) ? 0.25f : 0.0625f;
+                    float multiplier = (i == 0) ? TEMPERATURE_SCALE_SOC : TEMPERATURE_SCALE_EXT;
                     tempsArray[i] = multiplier * tempsShortArray[i];
                 }
             }
@@ -259,7 +258,7 @@ namespace NordeLix
 
             // Layout: [0] motion config, [1..3] from characteristics 1102, 1104 and 1105. Slots
             // that are not read stay 0.
-            byte[] result = new byte[4];
+            byte[] result = new byte[RESPONSE_LENGTH_GET_SCAN_SETTINGS];
             // Init result to prevent null values when accessing an empty buffer
             for (int i = 0; i < result.Length; i++) { result[0] = 0; }
 
@@ -330,7 +329,7 @@ namespace NordeLix
             if (!this.IsTileKeyValid(tileKey)) { return null; }
 
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(183);
+            dataWriter.WriteByte(START_FIELD_CALIBRATION);
             // The tile key is sent as ASCII right after opcode 183.
             dataWriter.WriteBytes(Encoding.ASCII.GetBytes(tileKey));
             return await RunCommandAsync(dataWriter.DetachBuffer(), new Guid("72d513ff-b0da-4368-952f-dd2a64db5b61"));
@@ -338,7 +337,7 @@ namespace NordeLix
 
 #endregion
 
-#region Location A/B
+#region Current firmware
 
         public async Task<byte?> StartScanAsync()
         {
@@ -412,7 +411,7 @@ namespace NordeLix
 
             // Same layout as the legacy version, but without the 1102 slot: [0] motion config, [1]
             // from 1104, [2] from 1105.
-            byte[] result = new byte[3];
+            byte[] result = new byte[RESPONSE_LENGTH_GET_SCAN_SETTINGS_2];
             // Init result to prevent null values when accessing an empty buffer
             for (int i = 0; i < result.Length; i++) { result[0] = 0; }
 
@@ -495,7 +494,7 @@ namespace NordeLix
             if (param.RawValue.Length != 16) { return null; }
 
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(166);
+            dataWriter.WriteByte(START_SET_PARAMETER_BATCH);
             dataWriter.WriteBytes(DataUtils.AsByteArray(param.Key));
             dataWriter.WriteByte(offset);
             dataWriter.WriteBytes(param.RawValue);
@@ -511,7 +510,7 @@ namespace NordeLix
             if (!typeBFirmware) { return null; }
 
             var dataWriter = new DataWriter();
-            dataWriter.WriteByte(200);
+            dataWriter.WriteByte(START_SAVE_FIELD_CALIBRATION);
             // The time value is sent using the same byte conversion as the other multi-byte
             // fields.
             dataWriter.WriteBytes(DataUtils.AsByteArray(time));

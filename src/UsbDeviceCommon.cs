@@ -99,8 +99,7 @@ namespace NordeLix
 
 			NativeDeviceId = deviceCollection[0].Id;
 
-			var deviceTask = WindowsUtils.AsyncOperationWithTimeout(SerialDevice.FromIdAsync(NativeDeviceId), TimeSpan.FromMilliseconds(CONNECTION_TIMEOUT_MS));
-			NativeDevice = await deviceTask;
+			NativeDevice = await WindowsUtils.AsyncOperationWithTimeout(SerialDevice.FromIdAsync(NativeDeviceId), TimeSpan.FromMilliseconds(CONNECTION_TIMEOUT_MS));
 			if (NativeDevice is null)
 			{
 				Disconnect(DeviceStatus.ErrorDroppedConnection);
@@ -186,8 +185,7 @@ namespace NordeLix
 
 			try
 			{
-				var writeTask = NativeDevice.OutputStream.WriteAsync(txBytes.AsBuffer());
-				var writtenByteCount = await writeTask;
+				var writtenByteCount = await NativeDevice.OutputStream.WriteAsync(txBytes.AsBuffer());
 
 				var state = clearBusy ? DeviceState.Idle : DeviceState.BusyRunningCommand;
 				// A partial write counts as failure even though the state still advances.

@@ -187,14 +187,14 @@ namespace NordeLix
             // The version must be handled before the calibration reads. UsesLegacyMode reads
             // FirmwareVersion, which is set here.
             HandleDeviceVersion(await ReadDeviceVersionAsync());
-            HandleCalibrationCoefficients(0, await ReadCalibrationSlotAsync(0));
+            HandleCalibrationCoefficients(IDeviceTypeAConst.COEFF_SLOT_D50_2, await ReadCalibrationSlotAsync(IDeviceTypeAConst.COEFF_SLOT_D50_2));
 
             if (!UsesLegacyMode)
             {
                 // The saved temperature and slot 1 exist only on non-legacy firmware. On legacy
                 // firmware FactoryTemperature falls back to short.MinValue.
                 _FactoryTemperature = await ReadSavedTemperatureAsync();
-                HandleCalibrationCoefficients(1, await ReadCalibrationSlotAsync(1));
+                HandleCalibrationCoefficients(IDeviceTypeAConst.COEFF_SLOT_D65_10, await ReadCalibrationSlotAsync(IDeviceTypeAConst.COEFF_SLOT_D65_10));
             }
             
             return DeviceStatus.Success;
@@ -427,10 +427,10 @@ namespace NordeLix
             
             switch (slot)
             {
-                case 0:
+                case IDeviceTypeAConst.COEFF_SLOT_D50_2:
                     command = CommandTypeA.READ_SLOT_1; 
                     break;
-                case 1: 
+                case IDeviceTypeAConst.COEFF_SLOT_D65_10:
                     command = CommandTypeA.READ_SLOT_2;
                     break;
                 default:
@@ -449,9 +449,7 @@ namespace NordeLix
             // XYZ = 240 bytes, RGB in order.
             uint expectedSize = 3 * CalibrationCoefficients.COEFFICIENT_COUNT * 8;
 
-            byte[] bytesIn = await WriteBufferWithResponseAsync(bytesOut, expectedSize);
-
-            return bytesIn;
+            return await WriteBufferWithResponseAsync(bytesOut, expectedSize);
         }
 
         /// <summary>

@@ -180,8 +180,7 @@ namespace NordeLix
             // Without a key, only the opcode is sent.
             if (key != null)
             {
-                ushort num = key ?? 0;
-                command.AddRange(DataUtils.AsByteArray(num));
+                command.AddRange(DataUtils.AsByteArray(key.Value));
             }
 
             byte[] data = await WriteBufferWithResponseAsync(command.ToArray(), sizeof(byte));
@@ -208,18 +207,18 @@ namespace NordeLix
         public async Task<float[]> GetTemperatureDataLegacyAsync()
         {
             byte[] command = new byte[] { IDeviceTypeBConst.START_GET_TEMPERATURE, (byte)TemperatureType.SENSOR };
-            byte[] spectrumData = await WriteBufferWithResponseAsync(command);
-            if (spectrumData == null || spectrumData.Length == 0)
+            byte[] temperatureData = await WriteBufferWithResponseAsync(command);
+            if (temperatureData == null || temperatureData.Length == 0)
             {
                 return Array.Empty<float>();
             }
 
             // Decode temperature. LED measurement is in 0.25°C increments, others in 0.0625°C increments.
-            var intArr = DataUtils.AsShortArray(spectrumData);
-            var result = new float[intArr.Length];
-            for (int i = 0; i < intArr.Length; i++)
+            var rawTemperatures = DataUtils.AsShortArray(temperatureData);
+            var result = new float[rawTemperatures.Length];
+            for (int i = 0; i < rawTemperatures.Length; i++)
             {
-                result[i] = i == 0 ? 0.25f * intArr[i] : 0.0625f * intArr[i];
+                result[i] = i == 0 ? IDeviceTypeBConst.TEMPERATURE_SCALE_SOC * rawTemperatures[i] : IDeviceTypeBConst.TEMPERATURE_SCALE_EXT * rawTemperatures[i];
             }
 
             return result;
@@ -285,18 +284,18 @@ namespace NordeLix
             }
 
             byte[] command = new byte[] { IDeviceTypeBConst.START_GET_TEMPERATURE_2, (byte)TemperatureType.SENSOR };
-            byte[] spectrumData = await WriteBufferWithResponseAsync(command);
-            if (spectrumData == null || spectrumData.Length == 0)
+            byte[] temperatureData = await WriteBufferWithResponseAsync(command);
+            if (temperatureData == null || temperatureData.Length == 0)
             {
                 return Array.Empty<float>();
             }
 
             // Decode temperature. LED measurement is in 0.25°C increments, others in 0.0625°C increments.
-            var intArr = DataUtils.AsShortArray(spectrumData);
-            var result = new float[intArr.Length];
-            for (int i = 0; i < intArr.Length; i++)
+            var rawTemperatures = DataUtils.AsShortArray(temperatureData);
+            var result = new float[rawTemperatures.Length];
+            for (int i = 0; i < rawTemperatures.Length; i++)
             {
-                result[i] = i == 0 ? 0.25f * intArr[i] : 0.0625f * intArr[i];
+                result[i] = i == 0 ? IDeviceTypeBConst.TEMPERATURE_SCALE_SOC * rawTemperatures[i] : IDeviceTypeBConst.TEMPERATURE_SCALE_EXT * rawTemperatures[i];
             }
 
             return result;
