@@ -113,8 +113,7 @@ namespace NordeLix.Driver {
 
         #region IDeviceCalibrationSupport
         public virtual Tasks.Task<DeviceResult> InvalidateFieldCalibrationAsync() {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
 
         /// <summary>
@@ -125,42 +124,35 @@ namespace NordeLix.Driver {
         }
 
         public virtual Tasks.Task<DeviceResult> RunFieldCalibrationAsync(string tileString) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
 
         public virtual Tasks.Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
 
         public virtual Tasks.Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
         #endregion IDeviceCalibrationSupport
 
         #region IDeviceFeedbackSupport
         public virtual Tasks.Task<DeviceResult> LedTestAsync() {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
 
         public virtual Tasks.Task<DeviceResult> SetHapticFeedbackEnabledAsync(bool enabled) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
 
         public virtual Tasks.Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
         #endregion IDeviceFeedbackSupport
 
         #region IDeviceScanModes
         public virtual Tasks.Task<DeviceResult> MeasureAsync(params ScanMode[] modes) {
-            var result = new DeviceResult(CommandStatus.ErrorNotSupported, null);
-            return Tasks.Task.FromResult(result);
+            return Tasks.Task.FromResult(new DeviceResult(CommandStatus.ErrorNotSupported, null));
         }
         #endregion IDeviceScanModes
 

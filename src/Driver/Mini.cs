@@ -51,7 +51,7 @@ namespace NordeLix.Driver
         /// An unknown battery level counts as enough power; a known level must be above 5 to allow
         /// LED tests and measurements.
         /// </summary>
-        public override bool PowerState => BatteryLevel != null ? BatteryLevel > 5 : true;
+        public override bool PowerState => BatteryLevel != null ? BatteryLevel > BATTERY_LEVEL_LOW : true;
         public override bool ExtPowerState => Device?.ExtPowerState ?? false;
         public override async Task<DeviceStatus> ConnectAsync()
         {
@@ -72,7 +72,7 @@ namespace NordeLix.Driver
 
             // The LED test result is ignored, so a failed blink still reports a successful
             // connect.
-            var ledTestResult = await LedTestAsync();
+            await LedTestAsync();
             OnConnected();
 
             return DeviceStatus.Success;
@@ -106,7 +106,7 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorLowPower);
 
             bool on = await (Device?.SetLedAsync(byte.MaxValue));
-            await Task.Delay(500);
+            await Task.Delay(IDeviceTypeAConst.LED_TEST_MS);
             bool off = await (Device?.SetLedAsync(byte.MinValue));
 
             return new DeviceResult(on && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
@@ -168,7 +168,7 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorInternal);
             }
             // Short pause after switching the LED on before the lit scan.
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
             var raw = await (Device?.RequestScanAsync());
             if (raw == null || raw.Length == 0)
             {

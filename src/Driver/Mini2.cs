@@ -97,7 +97,7 @@ namespace NordeLix.Driver
                 return Array.Empty<int>();
             }
             // Short pause after switching the LED on before the scan.
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
             var raw = await (Device?.RequestScanAsync());
             if (raw == null || raw.Length == 0)
             {
@@ -126,7 +126,7 @@ namespace NordeLix.Driver
         /// <summary>
         /// An unknown battery level counts as enough power; a known level must be above 5.
         /// </summary>
-        public override bool PowerState => BatteryLevel != null ? BatteryLevel > 5 : true;
+        public override bool PowerState => BatteryLevel != null ? BatteryLevel > BATTERY_LEVEL_LOW : true;
         public override bool ExtPowerState => Device?.ExtPowerState ?? false;
         /// <summary>
         /// Without a device both temperatures read 0, not null.
@@ -165,7 +165,7 @@ namespace NordeLix.Driver
             
             // The LED test result is ignored, so a failed blink still reports a successful
             // connect.
-            var ledTestResult = await LedTestAsync();
+            await LedTestAsync();
             OnConnected();
 
             return DeviceStatus.Success;
@@ -198,7 +198,7 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorLowPower);
 
             bool on = await (Device?.SetLedAsync(byte.MaxValue));
-            await Task.Delay(500);
+            await Task.Delay(IDeviceTypeAConst.LED_TEST_MS);
             bool off = await (Device?.SetLedAsync(byte.MinValue));
 
             return new DeviceResult(on && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
@@ -221,15 +221,15 @@ namespace NordeLix.Driver
 
             // Temperature coefficients and both calibration sets (D50_2 and D65_10) must exist before
             // the LED is touched, so missing calibration data fails without using the device.
-            var TK = Device?.GetTemperatureCoefficients(ReferenceWhite.D50_2);
-            if (TK == null)
+            var tCoeffD50 = Device?.GetTemperatureCoefficients(ReferenceWhite.D50_2);
+            if (tCoeffD50 == null)
                 return new DeviceResult(CommandStatus.ErrorInternal);
-            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D50_2, out var calK))
+            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D50_2, out var cCoeffD50))
                 return new DeviceResult(CommandStatus.ErrorInternal);
-            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D65_10, out var calM0))
+            if (!Device.CoefficientMap.TryGetValue(ReferenceWhite.D65_10, out var cCoeffD65))
                 return new DeviceResult(CommandStatus.ErrorInternal);
 
-            var cCoeff = new Tuple<CalibrationCoefficients, CalibrationCoefficients>(calK, calM0);
+            var cCoeff = new Tuple<CalibrationCoefficients, CalibrationCoefficients>(cCoeffD50, cCoeffD65);
 
             var ambientStatus = await MeasureAmbient();
             switch (ambientStatus)
@@ -256,7 +256,7 @@ namespace NordeLix.Driver
                         if (!IDeviceTypeBConst.IsScanCompleted(status))
                             return new DeviceResult(commandStatus);
 
-                        var measurement = CalibrateData(status.GetValueOrDefault(), raw, TemperatureCompensationEnabled, temp, TK.GetValueOrDefault(TemperatureCoefficients.NONE), cCoeff);
+                        var measurement = CalibrateData(status.GetValueOrDefault(), raw, TemperatureCompensationEnabled, temp, tCoeffD50.GetValueOrDefault(TemperatureCoefficients.NONE), cCoeff);
 
                         return new DeviceResult(
                             commandStatus,
@@ -271,7 +271,7 @@ namespace NordeLix.Driver
         }
         /// <summary>
         /// Compensation is applied to the raw scan first when enabled, then the same compensated
-        /// data is calibrated twice: once with the D50_2 set and once with the M0 set.
+        /// data is calibrated twice: once with the D50_2 set and once with the D65_10 set.
         /// </summary>
         private static MeasurementData.Mini2 CalibrateData(byte status, int[] raw, bool tCompEnabled, Tuple<int, int> temperatures, TemperatureCoefficients tCoeff, Tuple<CalibrationCoefficients, CalibrationCoefficients> cCoeff)
         {

@@ -158,10 +158,10 @@ namespace NordeLix.Driver
 		{
 			var keys = new List<ushort>
 			{
-				8195,
+				DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY,
 
-				4354,
-				8194,
+				DeviceParameter.Consts.FIELD_TEMPERATURE_MINI_KEY,
+				DeviceParameter.Consts.FIELD_TICKS_KEY,
 			};
 			return await ReadParamsAsync(keys);
 		}
@@ -173,9 +173,9 @@ namespace NordeLix.Driver
 		{
 			var keys = new List<ushort>
 			{
-				8708,
-				8712,
-				8462,
+				DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY,
+				DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY,
+				DeviceParameter.Consts.RGB_ENABLED_KEY,
 			};
 			return await ReadParamsAsync(keys);
 		}
@@ -187,14 +187,14 @@ namespace NordeLix.Driver
 		{
 			switch (param.Key)
 			{
-				case 8195: _ScanCount = param.UIntValue; break;
+				case DeviceParameter.Consts.SCAN_COUNT_LIFETIME_KEY: _ScanCount = param.UIntValue; break;
 
-				case 4354: _FieldTemperature = param.ShortValue; break;
-				case 8194: _FieldCalibrationTicks = param.ULongValue; break;
+				case DeviceParameter.Consts.FIELD_TEMPERATURE_MINI_KEY: _FieldTemperature = param.ShortValue; break;
+				case DeviceParameter.Consts.FIELD_TICKS_KEY: _FieldCalibrationTicks = param.ULongValue; break;
 
-				case 8708: _FieldCalibrationEnabled = param.BoolValue; break;
-				case 8712: _TemperatureCompensationEnabled = param.BoolValue; break;
-				case 8462: _RgbFeedbackEnabled = param.BoolValue; break;
+				case DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY: _FieldCalibrationEnabled = param.BoolValue; break;
+				case DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY: _TemperatureCompensationEnabled = param.BoolValue; break;
+				case DeviceParameter.Consts.RGB_ENABLED_KEY: _RgbFeedbackEnabled = param.BoolValue; break;
 
 				default: return false;
 			}
@@ -245,7 +245,7 @@ namespace NordeLix.Driver
 		/// <summary>
 		/// Gets a value indicating whether the device can be operated.
 		/// </summary>
-		public override bool PowerState => BatteryLevel > 5 || ExtPowerState;
+		public override bool PowerState => BatteryLevel > BATTERY_LEVEL_LOW || ExtPowerState;
 
 		/// <summary>
 		/// Gets a value indicating whether the external power source is applied.
@@ -301,7 +301,7 @@ namespace NordeLix.Driver
 		/// <summary>
 		/// Sets a value indicating whether field calibration should be enabled.
 		/// </summary>
-		public override async Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, 8708);
+		public override async Task<DeviceResult> SetFieldCalibrationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_WHITE_TILE_KEY);
 
 		/// <summary>
 		/// Gets a value whether the driver supports temperature compensation.
@@ -316,7 +316,7 @@ namespace NordeLix.Driver
 		/// <summary>
 		/// Sets a value indicating whether temperature compensation should be enabled.
 		/// </summary>
-		public override async Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, 8712);
+		public override async Task<DeviceResult> SetTemperatureCompensationEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.SCAN_OPTION_TEMP_COMP_MODE_KEY);
 
 		/// <summary>
 		/// Gets a value whether the driver supports RGB feedback LED.
@@ -331,7 +331,7 @@ namespace NordeLix.Driver
 		/// <summary>
 		/// Sets a value indicating whether RGB feedback LED should be enabled.
 		/// </summary>
-		public override async Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, 8462);
+		public override async Task<DeviceResult> SetRgbFeedbackEnabledAsync(bool enabled) => await SetDeviceOptionBoolean(enabled, DeviceParameter.Consts.RGB_ENABLED_KEY);
 		#endregion
 
 		#region Device lifecycle
@@ -462,12 +462,12 @@ namespace NordeLix.Driver
 			var measurementRawValues = new Dictionary<ScanMode, byte[]>();
 			foreach (var mode in distinctModes)
 			{
-				var temp = await Device?.GetSpectralDataAsync(mode) ?? Array.Empty<byte>();
+				var rawValue = await Device?.GetSpectralDataAsync(mode) ?? Array.Empty<byte>();
 				// Modes for which the device returns no spectral data are left out of the result
 				// rather than failing the call.
-				if (temp.Length > 0)
+				if (rawValue.Length > 0)
 				{
-					measurementRawValues[mode] = temp;
+					measurementRawValues[mode] = rawValue;
 				}
 			}
 
@@ -550,8 +550,8 @@ namespace NordeLix.Driver
 			var delta = referenceValueColor.CompareTo(measuredValueColor, ColorDifferenceType.CIE2000);
 			// The tile delta is stored on the returned measurement only when it is a Mini3
 			// measurement.
-			var temp = measuredValue as MeasurementData.Mini3;
-			if (temp != null) temp.TileDelta = delta;
+			var mini3Measurement = measuredValue as MeasurementData.Mini3;
+			if (mini3Measurement != null) mini3Measurement.TileDelta = delta;
 			// Field calibration is switched on only when the measured scan differs from the tile
 			// by at least TILE_MIN_DELTA_E (0.4); a smaller delta, for example 0.3, writes false
 			// to the device.
@@ -579,18 +579,18 @@ namespace NordeLix.Driver
 					return new DeviceResult(CommandStatus.ErrorInternal, measureResult.Measurements);
 				}
 
-				var params1 = new DeviceParameter(4356, 0, setOfData.AsByteArray());
-				var setResult1 = await Device?.SetParameterBatchAsync(params1, (byte)i);
-				if (setResult1 != true)
+				var referenceParam = new DeviceParameter(DeviceParameter.Consts.FIELD_TILE_REFERENCE_M2_KEY, 0, setOfData.AsByteArray());
+				var referenceSetResult = await Device?.SetParameterBatchAsync(referenceParam, (byte)i);
+				if (referenceSetResult != true)
 				{
 					return new DeviceResult(CommandStatus.ErrorInternal, measureResult.Measurements);
 				}
 			}
 
 			// Write TILE bulk parameter, sets the TILE version of the profile.
-			var params2 = new DeviceParameter(4357, 0, Utils.GetTileVersion(tileBytes).GetValueOrDefault().AsByteArray());
-			var setResult2 = await Device?.SetParameterAsync(params2);
-			if (setResult2 != true)
+			var tileVersionParam = new DeviceParameter(DeviceParameter.Consts.FIELD_TILE_REFERENCE_ID_MINI_KEY, 0, Utils.GetTileVersion(tileBytes).GetValueOrDefault().AsByteArray());
+			var tileVersionSetResult = await Device?.SetParameterAsync(tileVersionParam);
+			if (tileVersionSetResult != true)
 			{
 				return new DeviceResult(CommandStatus.ErrorInternal, measureResult.Measurements);
 			}
@@ -603,7 +603,7 @@ namespace NordeLix.Driver
 			}
 
 			// Sync to flash memory.
-			await Device?.SyncFlashAsync((ushort)8704);
+			await Device?.SyncFlashAsync(8704);
 			// A failed stats read here does not change the returned Success.
 			await ReadStatsAsync();
 			return new DeviceResult(CommandStatus.Success, measureResult.Measurements);

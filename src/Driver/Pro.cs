@@ -109,7 +109,7 @@ namespace NordeLix.Driver
             // The battery level is rounded to the nearest ten, so 34 reports 30 and 35 reports 40.
             // Math.Round uses banker's rounding, so 25 gives 2.5, which rounds to 2 and reports
             // 20.
-            get => Device?.BatteryLevel.HasValue == true ? (int?)((int)Math.Round(Device.BatteryLevel.Value / 10d) * 10) : (int?)null;
+            get => Device?.BatteryLevel.HasValue == true ? (int?)((int)Math.Round(Device.BatteryLevel.Value / 10d) * 10) : null;
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace NordeLix.Driver
         /// power is present. A level of 4 rounds to 0, and an unknown level also counts as 0.
         /// </summary>
         public override bool PowerState
-        { get => BatteryLevel.GetValueOrDefault() > 5 || ExtPowerState; }
+        { get => BatteryLevel.GetValueOrDefault() > BATTERY_LEVEL_LOW || ExtPowerState; }
 
         public override bool ExtPowerState
         { get => Device?.ExtPowerState == true; }
@@ -136,9 +136,9 @@ namespace NordeLix.Driver
 
             // The LED is driven fully on for half a second and then switched off, so it is never
             // left on after the test.
-            bool on = await Device?.SetLedAsync(255);
-            await Task.Delay(500);
-            bool off = await Device?.SetLedAsync(0);
+            bool on = await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K);
+            await Task.Delay(IDeviceTypeAConst.LED_TEST_MS);
+            bool off = await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF);
 
             return new DeviceResult(on && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
         }
@@ -186,7 +186,7 @@ namespace NordeLix.Driver
             // The LED is switched off before the ambient scan so that the scan sees only outside
             // light. Any failure in the LED and scan sequence disconnects the device, because its
             // LED state is then unknown.
-            if (await Device?.SetLedAsync(0) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return new DeviceResult(CommandStatus.ErrorInternal);
@@ -201,16 +201,16 @@ namespace NordeLix.Driver
 
             // Unlike Pro2, detected ambient light does not abort the scan. It only sets a flag bit
             // in the API code.
-            bool BrightFlag = IDeviceTypeAConst.IsAmbientLightDetected(ambientRaw);
+            bool ambientLightDetected = IDeviceTypeAConst.IsAmbientLightDetected(ambientRaw);
 
-            if (await Device?.SetLedAsync(255) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return new DeviceResult(CommandStatus.ErrorInternal);
             }
 
             // A short settle time after switching the LED on, before the lit scan.
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
 
             int[] rawA = await Device?.RequestScanAsync();
             if (rawA == null || rawA.Length == 0)
@@ -219,7 +219,7 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorInternal);
             }
 
-            if (await Device?.SetLedAsync(0) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return new DeviceResult(CommandStatus.ErrorInternal);
@@ -228,10 +228,10 @@ namespace NordeLix.Driver
             // Bit 1 marks a completed scan and bit 16 marks ambient light. For example, a bright
             // reading gives 1 | 16 = 17. The combined code decides both the reported status and
             // whether data is returned.
-            byte? apiCode = 1;
-            if (BrightFlag)
+            byte? apiCode = IDeviceTypeBConst.STATUS_SCAN_COMPLETED;
+            if (ambientLightDetected)
             {
-                apiCode |= 16;
+                apiCode |= IDeviceTypeBConst.STATUS_AMBIENT_LIGHT_DETECTED;
             }
 
             MeasurementData.Pro measurementData = CalibrateData(apiCode.GetValueOrDefault(), rawA, cCoeff);

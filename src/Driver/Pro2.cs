@@ -80,7 +80,7 @@ namespace NordeLix.Driver
 
         private async Task<CommandStatus> MeasureAmbient()
         {
-            if (await Device?.SetLedAsync(0) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return CommandStatus.ErrorInternal;
@@ -105,13 +105,13 @@ namespace NordeLix.Driver
         /// </summary>
         private async Task<Tuple<int[], int[]>> MeasureRaw()
         {
-            if (await Device?.SetLedAsync(255) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
             }
 
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
 
             int[] rawA = await Device?.RequestScanAsync();
             if (rawA == null || rawA.Length == 0)
@@ -122,13 +122,13 @@ namespace NordeLix.Driver
 
             // The two scans are paired with the D50_2 and D65_10 coefficients in the same order,
             // so swapping the LED levels would swap the calibrations.
-            if (await Device?.SetLedAsync(254) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_6500K) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
             }
 
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
 
             int[] rawB = await Device?.RequestScanAsync();
             if (rawB == null || rawB.Length == 0)
@@ -137,7 +137,7 @@ namespace NordeLix.Driver
                 return null;
             }
 
-            if (await Device?.SetLedAsync(0) != true)
+            if (await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) != true)
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
@@ -219,7 +219,7 @@ namespace NordeLix.Driver
         { get => Device?.BatteryQueue?.GetBatteryState(); }
 
         public override bool PowerState
-        { get => BatteryLevel.GetValueOrDefault() > 5 || ExtPowerState; }
+        { get => BatteryLevel.GetValueOrDefault() > BATTERY_LEVEL_LOW || ExtPowerState; }
 
         public override bool ExtPowerState
         { get => Device?.ExtPowerState == true; }
@@ -229,10 +229,10 @@ namespace NordeLix.Driver
         /// for the same case.
         /// </summary>
         public override float? ScanTemperature
-        { get => (float?)(Device?.FieldTemperature ?? 0); }
+        { get => Device?.FieldTemperature ?? 0; }
 
         public override float? ReferenceTemperature
-        { get => (float?)(Device?.FactoryTemperature ?? 0); }
+        { get => Device?.FactoryTemperature ?? 0; }
 
         public override bool SupportsTemperatureCompensation
         { get => true; }
@@ -259,11 +259,11 @@ namespace NordeLix.Driver
                 return new DeviceResult(CommandStatus.ErrorLowPower);
             }
 
-            bool first = await Device?.SetLedAsync(255);
+            bool first = await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K);
             await Task.Delay(250);
-            bool second = await Device?.SetLedAsync(254);
+            bool second = await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_6500K);
             await Task.Delay(250);
-            bool off = await Device?.SetLedAsync(0);
+            bool off = await Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF);
 
             return new DeviceResult(first && second && off ? CommandStatus.Success : CommandStatus.ErrorInternal);
         }
@@ -325,10 +325,10 @@ namespace NordeLix.Driver
 
                     // Bits 1 and 16 have the same meaning as in Pro, so a scan taken in ambient
                     // light gives code 17.
-                    byte? apiCode = 1;
+                    byte? apiCode = IDeviceTypeBConst.STATUS_SCAN_COMPLETED;
                     if (ambientStatus == CommandStatus.ErrorAmbientLight)
                     {
-                        apiCode |= 16;
+                        apiCode |= IDeviceTypeBConst.STATUS_AMBIENT_LIGHT_DETECTED;
                     }
 
                     status = IDeviceTypeBConst.GetCommandStatus(apiCode);

@@ -91,7 +91,7 @@ namespace NordeLix.Driver
         /// </summary>
         async Task<CommandStatus> MeasureAmbient()
         {
-            if (!await (Device?.SetLedAsync(0) ?? Task.FromResult(false)))
+            if (!await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) ?? Task.FromResult(false)))
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return CommandStatus.ErrorInternal;
@@ -116,7 +116,7 @@ namespace NordeLix.Driver
         /// </summary>
         async Task<Tuple<int[], int[]>?> MeasureRaw()
         {
-            if (!await (Device?.SetLedAsync(255) ?? Task.FromResult(false)))
+            if (!await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K) ?? Task.FromResult(false)))
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
@@ -124,7 +124,7 @@ namespace NordeLix.Driver
 
             // Gives the LED time to settle before scanning, so the scan does not catch the light
             // mid-change.
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
             var rawWhite = await (Device?.RequestScanAsync() ?? Task.FromResult<int[]?>(null));
             if (rawWhite == null || rawWhite.Length == 0)
             {
@@ -132,13 +132,13 @@ namespace NordeLix.Driver
                 return null;
             }
 
-            if (!await (Device?.SetLedAsync(254) ?? Task.FromResult(false)))
+            if (!await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_6500K) ?? Task.FromResult(false)))
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
             }
 
-            await Task.Delay(10);
+            await Task.Delay(IDeviceTypeAConst.LED_WARMUP_MS);
             var rawExtWhite = await (Device?.RequestScanAsync() ?? Task.FromResult<int[]?>(null));
             if (rawExtWhite == null || rawExtWhite.Length == 0)
             {
@@ -147,7 +147,7 @@ namespace NordeLix.Driver
             }
 
             // Turns the LED off again so the next ambient scan in MeasureAmbient starts dark.
-            if (!await (Device?.SetLedAsync(0) ?? Task.FromResult(false)))
+            if (!await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) ?? Task.FromResult(false)))
             {
                 Device?.Disconnect(DeviceStatus.ErrorInternal);
                 return null;
@@ -185,7 +185,7 @@ namespace NordeLix.Driver
         /// BatteryLevel is nullable. With no battery data the comparison is false, so power then
         /// depends on external power alone. A level of exactly 5 is not enough.
         /// </summary>
-        public override bool PowerState => BatteryLevel > 5 || ExtPowerState;
+        public override bool PowerState => BatteryLevel > BATTERY_LEVEL_LOW || ExtPowerState;
 
         public override bool ExtPowerState => Device?.ExtPowerState ?? false;
 
@@ -292,13 +292,13 @@ namespace NordeLix.Driver
 
             // This flashes both LED levels for a quarter second each, then turns the LED off. A
             // switch the device refuses makes the test fail.
-            bool first = await (Device?.SetLedAsync(255) ?? Task.FromResult(false));
+            bool first = await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_5000K) ?? Task.FromResult(false));
             await Task.Delay(250);
 
-            bool second = await (Device?.SetLedAsync(254) ?? Task.FromResult(false));
+            bool second = await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_ON_6500K) ?? Task.FromResult(false));
             await Task.Delay(250);
 
-            bool off = await (Device?.SetLedAsync(0) ?? Task.FromResult(false));
+            bool off = await (Device?.SetLedAsync(IDeviceTypeAConst.LED_VALUE_OFF) ?? Task.FromResult(false));
 
             return new(first && second && off ? CommandStatus.Success : CommandStatus.ErrorInternal, null);
         }
@@ -357,10 +357,10 @@ namespace NordeLix.Driver
 
                         // Bit 1 is always set here. Bit 16 is added on ambient light. Both the
                         // returned status and the completion check are derived from these bits.
-                        var scanState = (byte?)1;
+                        var scanState = (byte?)IDeviceTypeBConst.STATUS_SCAN_COMPLETED;
                         if (ambientStatus == CommandStatus.ErrorAmbientLight)
                         {
-                            scanState |= 16;
+                            scanState |= IDeviceTypeBConst.STATUS_AMBIENT_LIGHT_DETECTED;
                         }
 
                         var scanStatus = IDeviceTypeBConst.GetCommandStatus(scanState);
@@ -443,11 +443,11 @@ namespace NordeLix.Driver
             var temps = new Tuple<int, int>(Device?.FieldTemperature ?? Int16.MinValue, Device?.FactoryTemperature ?? Int16.MinValue);
             // These are the measured counts after temperature compensation. They are the
             // denominators of the gains below.
-            var mCoeff = rawPair.ApplyTemperatureCompensation(temps.Item1, temps.Item2, tCoeff);
+            var measuredCounts = rawPair.ApplyTemperatureCompensation(temps.Item1, temps.Item2, tCoeff);
 
             // The measurement is calibrated with unit gains and compensation forced on, so the
             // comparison with the tile is not skewed by an earlier field record.
-            var data = CalibrateData(1,
+            var data = CalibrateData(IDeviceTypeBConst.STATUS_SCAN_COMPLETED,
                                      rawPair,
                                      false,
                                      CalibrationRecord.Default(),
@@ -469,10 +469,10 @@ namespace NordeLix.Driver
 
             // The tile's stored counts are compensated from the tile's own scan temperature to the
             // device factory temperature, so both sides refer to the same temperature.
-            var sCoeff = tile.GetRawPair().ApplyTemperatureCompensation(tile.scanTemp, temps.Item2, tCoeff);
+            var tileCounts = tile.GetRawPair().ApplyTemperatureCompensation(tile.scanTemp, temps.Item2, tCoeff);
             // The tile is calibrated at its own scan temperature. temps keeps the device's, which
             // the record fields written below store.
-            var scanData = CalibrateData(1, tile.GetRawPair(), false, CalibrationRecord.Default(), true, new(tile.scanTemp, temps.Item2), tCoeff, cCoeff);
+            var scanData = CalibrateData(IDeviceTypeBConst.STATUS_SCAN_COMPLETED, tile.GetRawPair(), false, CalibrationRecord.Default(), true, new(tile.scanTemp, temps.Item2), tCoeff, cCoeff);
 
             // Every supported reference must stay within FieldCalibrationMaxDelta (CIEDE2000).
             // TileDelta holds the delta of the last reference checked. A NaN delta compares false
@@ -503,8 +503,8 @@ namespace NordeLix.Driver
             // measured 950 give a gain of about 1.0526, so a later raw 950 is scaled to 1000.
             for (int i = 0; i < record.GainCh1.Length; i++)
             {
-                record.GainCh1[i] = (double)sCoeff.Item1[i] / (double)mCoeff.Item1[i];
-                record.GainCh2[i] = (double)sCoeff.Item2[i] / (double)mCoeff.Item2[i];
+                record.GainCh1[i] = (double)tileCounts.Item1[i] / measuredCounts.Item1[i];
+                record.GainCh2[i] = (double)tileCounts.Item2[i] / measuredCounts.Item2[i];
             }
 
             // The record is adopted in memory only after it has been persisted, so memory and

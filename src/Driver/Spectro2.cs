@@ -114,7 +114,7 @@ namespace NordeLix.Driver
                     _ScanCount = param.UIntValue;
                     break;
                 case DeviceParameter.Consts.FIELD_TEMPERATURE_SPECTRO_KEY:
-                    _FieldTemperature = (short)param.ShortValue;
+                    _FieldTemperature = param.ShortValue;
                     break;
                 case DeviceParameter.Consts.FIELD_TICKS_KEY:
                     _FieldCalibrationTicks = param.ULongValue;
@@ -152,10 +152,10 @@ namespace NordeLix.Driver
 
             // In the legacy scan, byte 1 of the settings holds the mode the device actually used.
             // The result is keyed by that mode, which need not be the requested one.
-            ScanMode _mode = (scanSettings?.Length > 1 ? scanSettings[1].GetScanModeLegacy() : ScanModeLegacy.NA).GetScanMode();
-            IMeasurementData measurementData = new MeasurementData.Spectro2(scanStatusByte.GetValueOrDefault(), spectralData, _mode, ReferenceTemperature.GetValueOrDefault(float.NaN), temperatures.Length > 1 ? temperatures[1] : float.NaN, scanSettings.Length > 3 && scanSettings[3] > 0, scanSettings.Length > 2 && scanSettings[2] >0, DeviceType.Spectro2);
+            ScanMode reportedMode = (scanSettings?.Length > 1 ? scanSettings[1].GetScanModeLegacy() : ScanModeLegacy.NA).GetScanMode();
+            IMeasurementData measurementData = new MeasurementData.Spectro2(scanStatusByte.GetValueOrDefault(), spectralData, reportedMode, ReferenceTemperature.GetValueOrDefault(float.NaN), temperatures.Length > 1 ? temperatures[1] : float.NaN, scanSettings.Length > 3 && scanSettings[3] > 0, scanSettings.Length > 2 && scanSettings[2] >0, DeviceType.Spectro2);
 
-            var measurementDict = new Dictionary<ScanMode, IMeasurementData> { { _mode, measurementData } };
+            var measurementDict = new Dictionary<ScanMode, IMeasurementData> { { reportedMode, measurementData } };
             return new DeviceResult(commandStatus, measurementDict);
         }
 
@@ -213,7 +213,7 @@ namespace NordeLix.Driver
         /// A null BatteryLevel makes the comparison false, so with no battery reading power depends
         /// only on external power.
         /// </summary>
-        public override bool PowerState => BatteryLevel > 5 || ExtPowerState;
+        public override bool PowerState => BatteryLevel > BATTERY_LEVEL_LOW || ExtPowerState;
         public override bool ExtPowerState => Device?.ExtPowerState ?? false;
 
         public override float? ScanTemperature => _ScanTemperature ?? ReferenceTemperature;
@@ -222,7 +222,7 @@ namespace NordeLix.Driver
         /// 25.0. If it was never read, short.MinValue gives -2048.0, which is why
         /// FieldCalibrationDueTemperature uses -2048 as its fallback.
         /// </summary>
-        public override float? ReferenceTemperature => _FieldTemperature.GetValueOrDefault(short.MinValue) * 0.0625f;
+        public override float? ReferenceTemperature => _FieldTemperature.GetValueOrDefault(short.MinValue) * IDeviceTypeBConst.TEMPERATURE_SCALE_EXT;
         public override DateTime? ReferenceDate => DataUtils.AsDateTime(_FieldCalibrationTicks.GetValueOrDefault());
         public override uint? ScanCount => _ScanCount;
 
@@ -404,8 +404,8 @@ namespace NordeLix.Driver
             {
                 return hapticRet;
             }
-            var ret1 = await Device?.FeedbackTestAsync(DeviceTypeBFeedbackEvent.FEEDBACK_SCAN_STARTED);
-            if (ret1 != true)
+            var scanStartedRet = await Device?.FeedbackTestAsync(DeviceTypeBFeedbackEvent.FEEDBACK_SCAN_STARTED);
+            if (scanStartedRet != true)
             {
                 return new DeviceResult(CommandStatus.ErrorInternal);
             }

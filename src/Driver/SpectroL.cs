@@ -233,7 +233,7 @@ internal class SpectroL : IDriver
     /// Battery alone counts only above 5 percent. When the battery level is unknown the comparison
     /// is false, so external power decides.
     /// </summary>
-    public override bool PowerState => BatteryLevel > 5 || ExtPowerState;
+    public override bool PowerState => BatteryLevel > BATTERY_LEVEL_LOW || ExtPowerState;
 
     public override bool ExtPowerState => Device?.ExtPowerState ?? false;
 
@@ -251,7 +251,7 @@ internal class SpectroL : IDriver
     /// becomes 25.0. Before stats are read the short.MinValue fallback gives -2048.0 rather than
     /// null, so this property never returns null.
     /// </summary>
-    public override float? ReferenceTemperature => (_FieldTemperature ?? short.MinValue) * 0.0625f;
+    public override float? ReferenceTemperature => (_FieldTemperature ?? short.MinValue) * IDeviceTypeBConst.TEMPERATURE_SCALE_EXT;
 
     public override DateTime? ReferenceDate => DataUtils.AsDateTime(_FieldCalibrationTicks ?? 0);
 
@@ -647,8 +647,7 @@ internal class SpectroL : IDriver
         // therefore returns an error even though success feedback was already given.
         await OnFieldCalibrationExitAsync(CommandStatus.Success, rgbEnabled, hapticEnabled, tileEnabled);
 
-        var currentTime = DataUtils.CurrentTimeMillis();
-        if (await Device?.SaveFieldCalibrationAsync(currentTime) != true)
+        if (await Device?.SaveFieldCalibrationAsync(DataUtils.CurrentTimeMillis()) != true)
         {
             return new DeviceResult(status: CommandStatus.ErrorInternal, measurements: measureResult.Measurements);
         }

@@ -28,31 +28,31 @@ namespace NordeLix.Driver.Mini3Extensions {
         /// Only exactly 70 bytes are accepted, and anything else yields null.
         /// </summary>
         internal static ulong? GetTileVersion(this byte[] value) {
-            if (value == null || value.Length != 70) {
+            if (value == null || value.Length != Mini3.TILE_BYTE_COUNT) {
                 return null;
             }
             // Sample: 03.00.01.00.00.00.00.00
-            byte[] swap = new byte[8];
-            Array.Copy(value, 0, swap, 0, swap.Length);
-            return DataUtils.AsULong(swap);
+            byte[] versionBytes = new byte[8];
+            Array.Copy(value, 0, versionBytes, 0, versionBytes.Length);
+            return DataUtils.AsULong(versionBytes);
         }
 
         internal static ISpectralData GetTileSpectralData(this byte[] value) {
             // Check if tile bytes are valid
-            if (value == null || value.Length != 70) {
+            if (value == null || value.Length != Mini3.TILE_BYTE_COUNT) {
                 return null;
             }
             // Copy spectral data
-            byte[] swap = new byte[62];
+            byte[] spectralBytes = new byte[62];
             // The spectral block starts right after the 8-byte version and runs to byte 70.
-            Array.Copy(value, 8, swap, 0, swap.Length);
+            Array.Copy(value, 8, spectralBytes, 0, spectralBytes.Length);
             // Convert bytes to raw unsigned array
-            ushort[] unit = DataUtils.AsUShortArray(swap);
+            ushort[] rawValues = DataUtils.AsUShortArray(spectralBytes);
             // Normalize raw with max-scaling
-            float[] spectral = new float[unit.Length];
+            float[] spectral = new float[rawValues.Length];
             for (int i = 0; i < spectral.Length; i++) {
                 // With a scale of 1, 65535 maps to 1.0 and 32768 to about 0.5.
-                spectral[i] = TILE_MAX_SCALE * unit[i] / 65535;
+                spectral[i] = TILE_MAX_SCALE * rawValues[i] / 65535;
             }
             // Get lambda ranges
             int[] lambda = new int[TILE_LAMBDA_COUNT];
@@ -72,14 +72,14 @@ namespace NordeLix.Driver.Mini3Extensions {
                 return Array.Empty<float>();
             }
             // Make sure sequence index is withing bounds
-            if (index >= 8) {
+            if (index >= Mini3.BULK_UPLOAD_SETS) {
                 return Array.Empty<float>();
             }
             // Use a moving window of 3 visible spectral data
             // As we only get 31 discrete points, the last one will have zero value
-            int offsetStart = index * 4;
-            int offsetEnd = offsetStart + 4 < value.Length ? offsetStart + 4 : value.Length;
-            float[] subset = new float[4];
+            int offsetStart = index * Mini3.BULK_UPLOAD_COUNT;
+            int offsetEnd = offsetStart + Mini3.BULK_UPLOAD_COUNT < value.Length ? offsetStart + Mini3.BULK_UPLOAD_COUNT : value.Length;
+            float[] subset = new float[Mini3.BULK_UPLOAD_COUNT];
             Array.Clear(subset, 0, subset.Length);
             Array.Copy(value, offsetStart, subset, 0, (offsetEnd - offsetStart));
             return subset;

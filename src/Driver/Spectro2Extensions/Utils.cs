@@ -13,8 +13,8 @@ namespace NordeLix.Driver.Spectro2Extensions {
             try {
                 tileString ??= String.Empty;
                 var data = JsonUtils.Deserialize<Dictionary<string, object>>(tileString);
-                if (data.TryGetValue("p_serial", out object dutType)) {
-                    return dutType.ToString();
+                if (data.TryGetValue("p_serial", out object pSerial)) {
+                    return pSerial.ToString();
                 }
                 if (data.TryGetValue("serial", out object serial)) {
                     return serial.ToString();

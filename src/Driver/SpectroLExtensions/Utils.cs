@@ -32,18 +32,18 @@ namespace NordeLix.Driver.SpectroLExtensions {
         /// Only exactly 194 bytes are accepted. An empty array from a failed decode yields null.
         /// </summary>
         internal static ulong? GetTileVersion(this byte[] value) {
-            if (value == null || value.Length != 194) {
+            if (value == null || value.Length != SpectroL.TILE_BYTE_COUNT) {
                 return null;
             }
             // Sample: 03.00.01.00.00.00.00.00
-            byte[] swap = new byte[8];
-            Array.Copy(value, 0, swap, 0, swap.Length);
-            return DataUtils.AsULong(swap);
+            byte[] versionBytes = new byte[8];
+            Array.Copy(value, 0, versionBytes, 0, versionBytes.Length);
+            return DataUtils.AsULong(versionBytes);
         }
 
         internal static ISpectralData GetTileSpectralData(this byte[] value, ScanMode mode) {
             // Check if tile bytes are valid
-            if (value == null || value.Length != 194) {
+            if (value == null || value.Length != SpectroL.TILE_BYTE_COUNT) {
                 return null;
             }
             // Get start offset
@@ -63,15 +63,15 @@ namespace NordeLix.Driver.SpectroLExtensions {
                     return null;
             }
             // Copy spectral data
-            byte[] swap = new byte[TILE_SPECTRAL_BYTE_COUNT];
-            Array.Copy(value, offset, swap, 0, swap.Length);
+            byte[] spectralBytes = new byte[TILE_SPECTRAL_BYTE_COUNT];
+            Array.Copy(value, offset, spectralBytes, 0, spectralBytes.Length);
             // Convert bytes to raw unsigned array
-            ushort[] unit = DataUtils.AsUShortArray(swap);
+            ushort[] rawValues = DataUtils.AsUShortArray(spectralBytes);
             // Normalize raw with max-scaling
-            float[] spectral = new float[unit.Length];
+            float[] spectral = new float[rawValues.Length];
             for (int i = 0; i < spectral.Length; i++) {
                 // Maps 0..65535 onto 0..1.2; for example, 32768 becomes about 0.6.
-                spectral[i] = TILE_MAX_SCALE * unit[i] / 65535;
+                spectral[i] = TILE_MAX_SCALE * rawValues[i] / 65535;
             }
             // Get lambda ranges
             int[] lambda = new int[TILE_LAMBDA_COUNT];
@@ -92,14 +92,14 @@ namespace NordeLix.Driver.SpectroLExtensions {
                 return Array.Empty<float>();
             }
             // Make sure sequence index is withing bounds
-            if (index >= 8) {
+            if (index >= SpectroL.BULK_UPLOAD_SETS) {
                 return Array.Empty<float>();
             }
             // Use a moving window of 3 visible spectral data
             // As we only get 31 discrete points, the last one will have zero value
-            int offsetStart = index * 4;
-            int offsetEnd = offsetStart + 4 < value.Length ? offsetStart + 4 : value.Length;
-            float[] subset = new float[4];
+            int offsetStart = index * SpectroL.BULK_UPLOAD_COUNT;
+            int offsetEnd = offsetStart + SpectroL.BULK_UPLOAD_COUNT < value.Length ? offsetStart + SpectroL.BULK_UPLOAD_COUNT : value.Length;
+            float[] subset = new float[SpectroL.BULK_UPLOAD_COUNT];
             Array.Clear(subset, 0, subset.Length);
             Array.Copy(value, offsetStart, subset, 0, (offsetEnd - offsetStart));
             return subset;
