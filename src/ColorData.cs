@@ -62,18 +62,18 @@ namespace NordeLix
             if (Reference != other.Reference) return double.NaN;
             // ConvertTo changes the current format of both instances, so after a comparison their
             // Value properties read as CIELAB.
-            double[] a = ConvertTo(ColorType.CIELAB).Value;
-            double[] b = other.ConvertTo(ColorType.CIELAB).Value;
+            double[] lab = ConvertTo(ColorType.CIELAB).Value;
+            double[] otherLab = other.ConvertTo(ColorType.CIELAB).Value;
             switch (type)
             {
-                case ColorDifferenceType.CIE76: return ColorUtils.DeltaE76(a, b);
-                case ColorDifferenceType.CIE94G: return ColorUtils.DeltaE94G(a, b);
-                case ColorDifferenceType.CIE94T: return ColorUtils.DeltaE94T(a, b);
-                case ColorDifferenceType.CIE2000: return ColorUtils.DeltaE00(a, b, 1.0, 1.0, 1.0);
+                case ColorDifferenceType.CIE76: return ColorUtils.DeltaE76(lab, otherLab);
+                case ColorDifferenceType.CIE94G: return ColorUtils.DeltaE94G(lab, otherLab);
+                case ColorDifferenceType.CIE94T: return ColorUtils.DeltaE94T(lab, otherLab);
+                case ColorDifferenceType.CIE2000: return ColorUtils.DeltaE00(lab, otherLab, 1.0, 1.0, 1.0);
                 // CMC takes lightness and chroma weights; 1:1 and 2:1 set the lightness weight to
                 // 1.0 and 2.0 with chroma fixed at 1.0.
-                case ColorDifferenceType.CMC1_1: return ColorUtils.DeltaECmc(a, b, 1.0, 1.0);
-                case ColorDifferenceType.CMC2_1: return ColorUtils.DeltaECmc(a, b, 2.0, 1.0);
+                case ColorDifferenceType.CMC1_1: return ColorUtils.DeltaECmc(lab, otherLab, 1.0, 1.0);
+                case ColorDifferenceType.CMC2_1: return ColorUtils.DeltaECmc(lab, otherLab, 2.0, 1.0);
                 default: return double.NaN;
             }
         }

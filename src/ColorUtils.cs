@@ -245,8 +245,8 @@ public static class ColorUtils
         {
             return double.NaN;
         }
-        double kC = 1.0;
-        double kH = 1.0;
+        double kC = DELTA_E_KC_DEFAULT;
+        double kH = DELTA_E_KH_DEFAULT;
         double deltaL = lab1[0] - lab2[0];
         double deltaA = lab1[1] - lab2[1];
         double deltaB = lab1[2] - lab2[2];
@@ -277,7 +277,7 @@ public static class ColorUtils
     }
 
     // Closed form
-    public static double DeltaE00(double[] lab1, double[] lab2, double kL = 1, double kC = 1, double kH = 1)
+    public static double DeltaE00(double[] lab1, double[] lab2, double kL = DELTA_E_KL_DEFAULT, double kC = DELTA_E_KC_DEFAULT, double kH = DELTA_E_KH_DEFAULT)
     {
         if (lab1 == null || lab2 == null || lab1.Length != 3 || lab2.Length != 3)
         {
@@ -423,18 +423,18 @@ public static class ColorUtils
                 new double[] { -0.7502, 1.7135, 0.0367 },
                 new double[] { 0.0389, -0.0685, 1.0296 },
         };
-        double[] lmsRatio = MatrixVectorProduct(linear_bfd, refIn);
-        double[] lmsProduct2 = MatrixVectorProduct(linear_bfd, refOut);
-        double[][] lmsProduct2Ratio = new double[3][];
+        double[] lmsIn = MatrixVectorProduct(linear_bfd, refIn);
+        double[] lmsOut = MatrixVectorProduct(linear_bfd, refOut);
+        double[][] lmsScale = new double[3][];
         for (int i = 0; i < 3; i++)
         {
-            lmsProduct2Ratio[i] = new double[3];
+            lmsScale[i] = new double[3];
             // Diagonal cone-response ratio, destination over source, so the source white maps onto
             // the destination white.
-            lmsProduct2Ratio[i][i] = lmsProduct2[i] / lmsRatio[i];
+            lmsScale[i][i] = lmsOut[i] / lmsIn[i];
         }
         double[][] invertLinearBfd = MatrixInvert3x3(linear_bfd); // inverse lin bfd
-        double[][] product1 = MatrixMultiply3x3(invertLinearBfd, lmsProduct2Ratio);
+        double[][] product1 = MatrixMultiply3x3(invertLinearBfd, lmsScale);
         // Builds the combined matrix M⁻¹ · D · M, which is applied to XYZ.
         double[][] xyzAdapt = MatrixMultiply3x3(product1, linear_bfd);
         return xyzAdapt;
@@ -506,14 +506,14 @@ public static class ColorUtils
         {
             return Array.Empty<double>();
         }
-        double[] x = new double[3];
+        double[] whiteXyz = new double[3];
         // The white's chromaticity is expanded to XYZ with Y = 1 so it can serve as the adaptation
         // target.
-        x[0] = wC[0] / wC[1];
-        x[1] = 1.0;
-        x[2] = (1.0 - wC[0] - wC[1]) / wC[1];
-        double[] xyz2 = AdaptXyz(xyzIn, refIn, x);
-        return MatrixVectorProduct(MatrixInvert3x3(RgbMatrix(rC, gC, bC, wC)), xyz2);
+        whiteXyz[0] = wC[0] / wC[1];
+        whiteXyz[1] = 1.0;
+        whiteXyz[2] = (1.0 - wC[0] - wC[1]) / wC[1];
+        double[] xyzAdapted = AdaptXyz(xyzIn, refIn, whiteXyz);
+        return MatrixVectorProduct(MatrixInvert3x3(RgbMatrix(rC, gC, bC, wC)), xyzAdapted);
     }
 
     public static double[] RgbToXyz(double[] rgbIn, double[] rC, double[] gC, double[] bC, double[] wC, double[] refOut)
@@ -526,11 +526,11 @@ public static class ColorUtils
         {
             return Array.Empty<double>();
         }
-        double[] x = new double[3];
-        x[0] = wC[0] / wC[1];
-        x[1] = 1.0;
-        x[2] = (1.0 - wC[0] - wC[1]) / wC[1];
-        return AdaptXyz(MatrixVectorProduct(RgbMatrix(rC, gC, bC, wC), rgbIn), x, refOut);
+        double[] whiteXyz = new double[3];
+        whiteXyz[0] = wC[0] / wC[1];
+        whiteXyz[1] = 1.0;
+        whiteXyz[2] = (1.0 - wC[0] - wC[1]) / wC[1];
+        return AdaptXyz(MatrixVectorProduct(RgbMatrix(rC, gC, bC, wC), rgbIn), whiteXyz, refOut);
     }
 
     public static byte[] XyzToSRgb(double[] xyzIn, double[] refIn)
@@ -725,26 +725,26 @@ public static class ColorUtils
         {
             return Array.Empty<int[]>();
         }
-        int[][] curvedLut = new int[n][];
+        int[][] lut = new int[n][];
         for (int i = 0; i < n; i++)
         {
-            string[] splitLane = lines[i].Trim().Split(' ');
-            if (splitLane.Length == 0)
+            string[] tokens = lines[i].Trim().Split(' ');
+            if (tokens.Length == 0)
             {
                 return Array.Empty<int[]>();
             }
             // Indices are stored at the front
-            int m = splitLane.Length - 1;
-            curvedLut[i] = new int[m];
+            int m = tokens.Length - 1;
+            lut[i] = new int[m];
             for (int j = 0; j < m; j++)
             {
-                if (!int.TryParse(splitLane[j + 1], out curvedLut[i][j]))
+                if (!int.TryParse(tokens[j + 1], out lut[i][j]))
                 {
                     return Array.Empty<int[]>();
                 }
             }
         }
-        return curvedLut;
+        return lut;
     }
 
     // No-op function to load the resource file and pre-parse the LUTs that hang around.
@@ -853,15 +853,15 @@ public static class ColorUtils
         // Z, and each step uses the fractional offsets computed above.
         for (int i = 0; i < outputCmyk.Length; i++)
         {
-            double valueOrZero = clut[X0Y0Z0][i] * (1.0 - remX) + clut[X1Y0Z0][i] * remX;
-            double valueOrOne = clut[X0Y1Z0][i] * (1.0 - remX) + clut[X1Y1Z0][i] * remX;
-            double valueZeroOrOne = clut[X0Y0Z1][i] * (1.0 - remX) + clut[X1Y0Z1][i] * remX;
-            double valueOneOrOne = clut[X0Y1Z1][i] * (1.0 - remX) + clut[X1Y1Z1][i] * remX;
+            double valueY0Z0 = clut[X0Y0Z0][i] * (1.0 - remX) + clut[X1Y0Z0][i] * remX;
+            double valueY1Z0 = clut[X0Y1Z0][i] * (1.0 - remX) + clut[X1Y1Z0][i] * remX;
+            double valueY0Z1 = clut[X0Y0Z1][i] * (1.0 - remX) + clut[X1Y0Z1][i] * remX;
+            double valueY1Z1 = clut[X0Y1Z1][i] * (1.0 - remX) + clut[X1Y1Z1][i] * remX;
 
-            double zeroZeroValue = valueOrZero * (1.0 - remY) + valueOrOne * remY;
-            double zeroOneValue = valueZeroOrOne * (1.0 - remY) + valueOneOrOne * remY;
+            double valueZ0 = valueY0Z0 * (1.0 - remY) + valueY1Z0 * remY;
+            double valueZ1 = valueY0Z1 * (1.0 - remY) + valueY1Z1 * remY;
 
-            outputCmyk[i] = zeroZeroValue * (1.0 - remZ) + zeroOneValue * remZ;
+            outputCmyk[i] = valueZ0 * (1.0 - remZ) + valueZ1 * remZ;
         }
 
         // Use output curves to return to actual values.
@@ -898,36 +898,36 @@ public static class ColorUtils
         // LUT functions assume D50 reference, so we adapt the XYZ function
         double[] kMin = new double[] { 16.0, 0, 0 }; // in CIELAB
         double[] illuminant = new double[] { 0.9642, 1.0, 0.82491 }; // D50 XYZ
-        double[] lab = new double[4];
-        for (int i = 0; i < lab.Length; i++)
+        double[] cmyk = new double[4];
+        for (int i = 0; i < cmyk.Length; i++)
         {
             // CMYK values in [0, 1] are scaled to the 8-bit input curve range.
-            lab[i] = 255 * cmykIn[i];
-            int indexFirst = (int)Math.Floor(lab[i]);
-            int indexSecond = (int)Math.Ceiling(lab[i]);
-            double indexRemainder = lab[i] - indexFirst;
-            lab[i] = input[indexFirst][i] * (1.0 - indexRemainder) + input[indexSecond][i] * indexRemainder;
+            cmyk[i] = 255 * cmykIn[i];
+            int indexFirst = (int)Math.Floor(cmyk[i]);
+            int indexSecond = (int)Math.Ceiling(cmyk[i]);
+            double indexRemainder = cmyk[i] - indexFirst;
+            cmyk[i] = input[indexFirst][i] * (1.0 - indexRemainder) + input[indexSecond][i] * indexRemainder;
             // Maps the 16-bit curve output 0..65535 onto grid coordinates 0..8 of the 9-point
             // axes. For example, 65535 maps to 8.
-            lab[i] = 8.0 * lab[i] / 65535.0;
+            cmyk[i] = 8.0 * cmyk[i] / 65535.0;
         }
 
         // The LUT has 9 ^ 4 grid points, so it needs a 4D indexing function.
         // Lower ones:
-        int Ci0 = (int)Math.Floor(lab[0]);
-        int Mi0 = (int)Math.Floor(lab[1]);
-        int Yi0 = (int)Math.Floor(lab[2]);
-        int Ki0 = (int)Math.Floor(lab[3]);
+        int Ci0 = (int)Math.Floor(cmyk[0]);
+        int Mi0 = (int)Math.Floor(cmyk[1]);
+        int Yi0 = (int)Math.Floor(cmyk[2]);
+        int Ki0 = (int)Math.Floor(cmyk[3]);
         // Higher ones:
-        int Ci1 = (int)Math.Ceiling(lab[0]);
-        int Mi1 = (int)Math.Ceiling(lab[1]);
-        int Yi1 = (int)Math.Ceiling(lab[2]);
-        int Ki1 = (int)Math.Ceiling(lab[3]);
+        int Ci1 = (int)Math.Ceiling(cmyk[0]);
+        int Mi1 = (int)Math.Ceiling(cmyk[1]);
+        int Yi1 = (int)Math.Ceiling(cmyk[2]);
+        int Ki1 = (int)Math.Ceiling(cmyk[3]);
         // Offsets
-        double remC = lab[0] - Ci0;
-        double remM = lab[1] - Mi0;
-        double remY = lab[2] - Yi0;
-        double remK = lab[3] - Ki0;
+        double remC = cmyk[0] - Ci0;
+        double remM = cmyk[1] - Mi0;
+        double remY = cmyk[2] - Yi0;
+        double remK = cmyk[3] - Ki0;
         // Index locations for each value.
         int C0M0Y0K0 = I4DTo1D(Ci0, Mi0, Yi0, Ki0, 9, 9, 9, 9);
         int C1M0Y0K0 = I4DTo1D(Ci1, Mi0, Yi0, Ki0, 9, 9, 9, 9);
@@ -946,9 +946,9 @@ public static class ColorUtils
         int C0M1Y1K1 = I4DTo1D(Ci0, Mi1, Yi1, Ki1, 9, 9, 9, 9);
         int C1M1Y1K1 = I4DTo1D(Ci1, Mi1, Yi1, Ki1, 9, 9, 9, 9);
 
-        double[] xyz = new double[3];
+        double[] lab = new double[3];
         // Quadrilinear blend, with C blended first, then M, then Y, then K.
-        for (int i = 0; i < xyz.Length; i++)
+        for (int i = 0; i < lab.Length; i++)
         {
             double zeroY0K0Value = clut[C0M0Y0K0][i] * (1.0 - remC) + clut[C1M0Y0K0][i] * remC;
             double oneY0K0Value = clut[C0M1Y0K0][i] * (1.0 - remC) + clut[C1M1Y0K0][i] * remC;
@@ -964,16 +964,16 @@ public static class ColorUtils
             double oneYValue1K = zeroY1K1Value * (1.0 - remM) + oneY1K1Value * remM;
             double zeroKValue = zeroYValue * (1.0 - remY) + oneYValue * remY;
             double oneKValue = zeroYValue1K * (1.0 - remY) + oneYValue1K * remY;
-            xyz[i] = zeroKValue * (1.0 - remK) + oneKValue * remK;
+            lab[i] = zeroKValue * (1.0 - remK) + oneKValue * remK;
         }
 
         // Decodes 16-bit Lab: L* runs 0..100, and a* and b* run -128..128. For example, 32767.5
         // decodes to L* 50 and a* 0.
-        xyz[0] = 100.0 * xyz[0] / 65535.0;
-        xyz[1] = 256.0 * xyz[1] / 65535.0 - 128.0;
-        xyz[2] = 256.0 * xyz[2] / 65535.0 - 128.0;
+        lab[0] = 100.0 * lab[0] / 65535.0;
+        lab[1] = 256.0 * lab[1] / 65535.0 - 128.0;
+        lab[2] = 256.0 * lab[2] / 65535.0 - 128.0;
 
-        double[] xyzConverted = LabToXyz(xyz, illuminant);
+        double[] xyzConverted = LabToXyz(lab, illuminant);
 
         // Black point compensation if we need it.
         if (bpc)
@@ -1009,10 +1009,10 @@ public static class ColorUtils
         // Integer division turns the first wavelength into a table offset. For example, a start of
         // 400 nm gives an offset of -4. Table entries below the measured range therefore reuse the
         // first reading, and entries above it reuse the last.
-        int offset = (360 - lambda[0]) / 10;
+        int offset = (SpectralWeightTableXyz.MIN_LAMBDA - lambda[0]) / SpectralWeightTableXyz.LAMBDA_INTERVAL;
         double[] xyzOut = new double[3];
         // The weighting table has 43 entries starting at 360 nm
-        for (int i = 0; i < 43; i++)
+        for (int i = 0; i < SpectralWeightTableXyz.COUNT; i++)
         {
             // Clamp to the available measurement range
             int index = i + offset < 0 ? 0
@@ -1043,7 +1043,6 @@ public static class ColorUtils
     public static double[] Spectral10ToDensity(int[] lambda, float[] reflectance, DensityStatus status)
     {
         SpectralWeightTableDensity weightTableDensity = status.GetSpectralWeightTable10();
-        double[] V = SpectralWeightTableDensity.WV;
         // The density table starts at 340 nm and has 44 entries, 20 nm earlier than the XYZ table.
         int offset = (340 - lambda[0]) / 10;
         double[] densitiesOut = new double[4];
@@ -1055,7 +1054,7 @@ public static class ColorUtils
             densitiesOut[0] += weightTableDensity.WR[i] * reflectance[index];
             densitiesOut[1] += weightTableDensity.WG[i] * reflectance[index];
             densitiesOut[2] += weightTableDensity.WB[i] * reflectance[index];
-            densitiesOut[3] += V[i] * reflectance[index];
+            densitiesOut[3] += SpectralWeightTableDensity.WV[i] * reflectance[index];
         }
         for (int i = 0; i < densitiesOut.Length; i++)
         {

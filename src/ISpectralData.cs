@@ -16,6 +16,6 @@ public interface ISpectralData
     /// <summary>Access the color data member.</summary>
     IColorData? ToColorData(ReferenceWhite reference = ReferenceWhite.D50_2, ColorType type = ColorType.CIEXYZ);
 
-    /// <summary>Interpolate over the spectral data according to Lerp() between nearby datum points.</summary>
+    /// <summary>Interpolate over the spectral data with a cubic spline between nearby datum points.</summary>
     float Interpolate(float lT);
 }

@@ -365,8 +365,8 @@ namespace NordeLix
 
                 byte[] tRefBytes = new byte[4];
                 byte[] tScanBytes = new byte[4];
-                // 124 matches WAVELENGTH_BYTE_COUNT: 31 reflectance floats.
-                byte[] scanBytes = new byte[124];
+                // 31 reflectance floats.
+                byte[] scanBytes = new byte[WAVELENGTH_BYTE_COUNT];
                 Array.Copy(bytes, TEMP_REF_OFFSET, tRefBytes, 0, tRefBytes.Length);
                 Array.Copy(bytes, TEMP_SCAN_OFFSET, tScanBytes, 0, tScanBytes.Length);
                 Array.Copy(bytes, SCAN_DATA_OFFSET, scanBytes, 0, scanBytes.Length);

@@ -65,7 +65,7 @@ namespace NordeLix
       float Hi = lT - Lambda[i];
       // Cubic on the chosen segment: value + M*h + KappaT/2*h^2 + Gamma*h^3/6, where KappaT is the
       // second derivative at the left knot and Gamma the segment's constant third derivative.
-      return Value[i] + (M[i] * Hi) + ((KappaT[i] / (float)2.0) * (float)Math.Pow(Hi, 2))
+      return Value[i] + (M[i] * Hi) + ((KappaT[i] / 2f) * (float)Math.Pow(Hi, 2))
         + (Gamma[i] * (float)Math.Pow(Hi, 3)) / 6;
     }
 

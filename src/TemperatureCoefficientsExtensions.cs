@@ -92,8 +92,7 @@ namespace NordeLix
         public static TemperatureCoefficients GetTemperatureCoefficients(
             this IDeviceTypeA device, ReferenceWhite reference)
         {
-            // Only Mini2, Full1 and Full2 have coefficients. Every other type, including Micro,
-            // gets NONE.
+            // Only Mini2, Pro2 and QC have coefficients. Every other type gets NONE.
             switch (device.Type)
             {
                 case DeviceType.Mini2:
