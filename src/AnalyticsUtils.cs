@@ -15,13 +15,13 @@ namespace NordeLix
 
         private const string StreamMeasurementId = "G-XXXXXXXXXX";
 
-        private const string StreamApiId = "API_SECRET_PLACEHOLDER";
+        private const string StreamApiSecret = "API_SECRET_PLACEHOLDER";
 
         private const string AnalyticsEventDeviceConnected = "device_connected";
         private const string AnalyticsEventMeasurementCompleted = "measurement_completed";
         private const string AnalyticsEventFieldCalibrationCompleted = "field_calibration_completed";
 
-        private const string KeyAppVersion = "sdk_version";
+        private const string KeySdkVersion = "sdk_version";
         private const string KeyIsDemo = "is_demo";
         private const string KeyUuid = "sdk_uuid";
         private const string KeyDeviceType = "type";
@@ -46,7 +46,7 @@ namespace NordeLix
             public Dictionary<string, object> Params { get; set; }
         }
 
-        private static readonly Tracker GaTracker = new(StreamMeasurementId, StreamApiId);
+        private static readonly Tracker GaTracker = new(StreamMeasurementId, StreamApiSecret);
 
         private static async Task TrackDeviceConnectedAsync(IDeviceCompat device)
         {
@@ -220,7 +220,7 @@ namespace NordeLix
                     { KeyEngagementTime, 100 },
                     { KeyUuid, LicenseManager.Uuid },
                     { KeyIsDemo, DataUtils.AsInt(LicenseManager.IsDemo) },
-                    { KeyAppVersion, LicenseManager.LibraryVersion },
+                    { KeySdkVersion, LicenseManager.LibraryVersion },
                     { KeyOs, ValueOs },
                     { KeyTimestamp, DataUtils.CurrentTimeMillis() * 1_000L }
                 };

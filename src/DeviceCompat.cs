@@ -294,7 +294,7 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
     // Simple property for grabbing the serial number
     public string SerialNumber => this._Driver?.SerialNumber ?? string.Empty;
 
-    // Simple property for grabbing the service pack
+    // Simple property for grabbing the firmware version
     public DeviceVersion FirmwareVersion => this._Driver?.FirmwareVersion ?? new DeviceVersion(string.Empty);
 
     // Simple property for reading the hardware version
@@ -442,9 +442,8 @@ public class DeviceCompat : IDeviceCompat, IDeviceCompatEvents, IComparable
     public async Task<DeviceStatus> ConnectAsync()
     {
         // Abort if driver doesn't exist
-        var lDriver = this._Driver;
         // A null driver means the device type had no mapping in Utils.
-        if (lDriver == null)
+        if (this._Driver == null)
             return DeviceStatus.ErrorInternal;
 
 

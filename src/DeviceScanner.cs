@@ -19,7 +19,7 @@ public class DeviceScanner : IDeviceScanner
     /// </summary>
     private readonly ConcurrentDictionary<ulong, DeviceCompat> _Found = new();
 
-    private CancellationTokenSource? _Period;
+    private CancellationTokenSource? _PeriodCancellation;
 
     public DeviceScanner()
     {
@@ -69,10 +69,10 @@ public class DeviceScanner : IDeviceScanner
 
         this._Found.Clear();
         this.State = DeviceScannerState.Scanning;
-        this._Period = new CancellationTokenSource();
+        this._PeriodCancellation = new CancellationTokenSource();
         this._Watcher.Start();
         this.ScannerStarted?.Invoke(this, EventArgs.Empty);
-        Task.Delay(TimeSpan.FromMilliseconds(scanPeriodMs), this._Period.Token)
+        Task.Delay(TimeSpan.FromMilliseconds(scanPeriodMs), this._PeriodCancellation.Token)
             .ContinueWith(_ => this.Stop(), TaskContinuationOptions.OnlyOnRanToCompletion);
     }
 
@@ -83,7 +83,7 @@ public class DeviceScanner : IDeviceScanner
             return;
         }
 
-        this._Period?.Cancel();
+        this._PeriodCancellation?.Cancel();
         this._Watcher.Stop();
         this.State = DeviceScannerState.Idle;
         this.ScannerStopped?.Invoke(this, EventArgs.Empty);
