@@ -13,12 +13,14 @@ public sealed class SimulatedTypeBInstrument
 {
     private static readonly Guid Service = Uuid("1000"), DeviceInformation = Gatt("180a"), BatteryService = Gatt("180f");
     private static readonly Guid ExtPower = Uuid("1001"), ScanStatusData = Uuid("11fe"), CommandStatusData = Uuid("13ff"), BatteryLevel = Gatt("2a19");
+    private const byte Battery = 100;
+    private const byte CommandStatus = 0x01; // the answer to the other commands (A0 over Bluetooth, A1, A2, A6, B7, C7, C8, F0, F1)
+    private const string HardwareVersion = "H1.0.0", SoftwareVersion = "S1.0.0";
 
     private readonly SimulatedPeripheral radio;
     private readonly List<byte> command = [];
     private readonly Timer pause;
     private PseudoTerminal? port;
-    private const byte Battery = 100;
     private ushort selectedKey, selectedIndex;
     private byte legacyScanMode; // the mode byte of the last B0 (legacy scan): reported in the scan settings (1102, B5 byte 1)
 
@@ -46,16 +48,12 @@ public sealed class SimulatedTypeBInstrument
     /// <summary>"F2.0.0"-style text: 2a26-2a28 and parameters 0xC003, 0xC002, 0xC004. Over USB a Spectro2 below F2 is legacy.</summary>
     public string FirmwareVersion { get; set; } = "F2.0.0";
 
-    private const string HardwareVersion = "H1.0.0";
-
-    private const string SoftwareVersion = "S1.0.0";
-
     /// <summary>Legacy firmware has no M0/M1/M2 spectrum characteristics (1106-1108), which is how Bluetooth tells it. Read at the first Plug().</summary>
     public bool LegacyFirmware { get; set; }
 
     /// <summary>
     /// Raw values by key, as set by the caller, A1 (set) or A6 (batch: 16 bytes written at offset * 16). Defaults cover
-    /// what the drivers read at connect. Keys 0x2102-0x2104 and 0xC002-0xC004 fall back to the properties above.
+    /// what the drivers read at connect. Keys 0x2102-0x2104 and 0xC002-0xC004 fall back to the properties and constants above.
     /// </summary>
     public ConcurrentDictionary<ushort, byte[]> Parameters { get; } = new()
     {
@@ -82,9 +80,6 @@ public sealed class SimulatedTypeBInstrument
 
     /// <summary>The answer to B0 and C0 (0x01 success; 0x10 ambient light).</summary>
     public byte ScanStatus { get; set; } = 0x01;
-
-    /// <summary>The answer to the other commands (A0 over Bluetooth, A1, A2, A6, B7, C7, C8, F0, F1).</summary>
-    private const byte CommandStatus = 0x01;
 
     /// <summary>The tile key received with the last B7 or C7.</summary>
     public string? TileKey { get; private set; }
